@@ -1,0 +1,8 @@
+namespace SelreRio.Core;
+
+/// <summary>
+/// Declares no members, so it carries no state or behaviour of its own.
+/// </summary>
+public class CoreAnchor
+{
+}

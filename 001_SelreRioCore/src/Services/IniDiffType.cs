@@ -1,0 +1,9 @@
+namespace SelreRio.Core.Services;
+
+public enum IniDiffType
+{
+    Unchanged,
+    Modified,
+    Added,
+    Removed
+}

@@ -1,0 +1,789 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net.Http;
+using System.Threading.Tasks;
+using System.Timers;
+using Avalonia.Controls;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using SelreRio.Core.Models;
+using SelreRio.Core.Services.Modding;
+using SelreRio.Core.Services.Performance;
+using SelreRio.Core.Services.System;
+using SelreRio.Core.Services.Engine;
+using SelreRio.Core.Services.Network;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace SelreRio.UI.ViewModels;
+
+public partial class MainWindowViewModel : ViewModelBase
+{
+
+    #region HUD & Spotlight Settings Properties
+
+    /// <summary>
+    /// Colour channels are stored as fractions from 0 to 1 of a byte value. For example, 0x96 /
+    /// 255.0 is about 0.588.
+    /// </summary>
+    [ObservableProperty]
+    private double _pipboyBlue = 0x96 / 255.0;
+
+    /// <summary>
+    /// 5.0 / 255.0 is about 0.0196.
+    /// </summary>
+    [ObservableProperty]
+    private double _quickboyRed = 5.0 / 255.0;
+
+    [ObservableProperty]
+    private double _quickboyGreen = 242.0 / 255.0;
+
+    [ObservableProperty]
+    private double _quickboyBlue = 16.0 / 255.0;
+
+    [ObservableProperty]
+    private double _spotlightRed = 14.0 / 255.0;
+
+    [ObservableProperty]
+    private double _spotlightGreen = 169.0 / 255.0;
+
+    [ObservableProperty]
+    private double _spotlightBlue = 217.0 / 255.0;
+
+    [ObservableProperty]
+    private double _spotlightRadius = 180.0;
+
+    [ObservableProperty]
+    private double _spotlightIntensity = 80.0;
+
+    [ObservableProperty]
+    private bool _isSpotlightActive;
+
+    /// <summary>
+    /// The generated setter calls this only when the value actually changes. The config is written
+    /// only when it differs, so copying a loaded config value into the property causes no redundant
+    /// save.
+    /// </summary>
+    partial void OnEnableAutostartChanged(bool value)
+    {
+        _autostartManager?.SetAutostart(value);
+        var cfg = _configManager.CurrentConfig;
+        if (cfg.EnableAutostart != value)
+        {
+            cfg.EnableAutostart = value;
+            _configManager.Save(cfg);
+        }
+    }
+
+    partial void OnUseElevatedTaskSchedulerAutostartChanged(bool value)
+    {
+        // Every real change creates or removes the scheduled task. Setting the same value again
+        // does nothing, because the generated setter skips it.
+        if (value)
+            _taskSchedulerManager.CreateElevatedTask();
+        else
+            _taskSchedulerManager.RemoveElevatedTask();
+
+        var cfg = _configManager.CurrentConfig;
+        if (cfg.UseElevatedTaskSchedulerAutostart != value)
+        {
+            cfg.UseElevatedTaskSchedulerAutostart = value;
+            _configManager.Save(cfg);
+        }
+    }
+
+    partial void OnStartMinimizedToTrayChanged(bool value)
+    {
+        var cfg = _configManager.CurrentConfig;
+        if (cfg.StartMinimizedToTray != value)
+        {
+            cfg.StartMinimizedToTray = value;
+            _configManager.Save(cfg);
+        }
+    }
+
+    partial void OnMinimizeToTrayOnCloseChanged(bool value)
+    {
+        var cfg = _configManager.CurrentConfig;
+        if (cfg.MinimizeToTrayOnClose != value)
+        {
+            cfg.MinimizeToTrayOnClose = value;
+            _configManager.Save(cfg);
+        }
+    }
+
+    partial void OnSelectedModCategoryFilterChanged(string value)
+    {
+        FilterModBrowserItems();
+    }
+
+    partial void OnModBrowserSearchQueryChanged(string value)
+    {
+        FilterModBrowserItems();
+    }
+
+    partial void OnIsQuickboyModeChanged(bool value)
+    {
+        NotifyHudPropertiesChanged();
+    }
+
+    /// <summary>
+    /// Any Pipboy or Quickboy channel change raises the same HUD notifications, so bindings that
+    /// depend on the combined colour refresh.
+    /// </summary>
+    partial void OnPipboyRedChanged(double value) => NotifyHudPropertiesChanged();
+    partial void OnPipboyGreenChanged(double value) => NotifyHudPropertiesChanged();
+    partial void OnPipboyBlueChanged(double value) => NotifyHudPropertiesChanged();
+
+    partial void OnQuickboyRedChanged(double value) => NotifyHudPropertiesChanged();
+    partial void OnQuickboyGreenChanged(double value) => NotifyHudPropertiesChanged();
+    partial void OnQuickboyBlueChanged(double value) => NotifyHudPropertiesChanged();
+
+    /// <summary>
+    /// Spotlight values raise their own notification set, separate from the HUD ones.
+    /// </summary>
+    partial void OnSpotlightRedChanged(double value) => NotifySpotlightPropertiesChanged();
+    partial void OnSpotlightGreenChanged(double value) => NotifySpotlightPropertiesChanged();
+    partial void OnSpotlightBlueChanged(double value) => NotifySpotlightPropertiesChanged();
+    partial void OnSpotlightRadiusChanged(double value) => NotifySpotlightPropertiesChanged();
+    partial void OnSpotlightIntensityChanged(double value) => NotifySpotlightPropertiesChanged();
+    partial void OnIsSpotlightActiveChanged(bool value) => NotifySpotlightPropertiesChanged();
+
+    [RelayCommand]
+    private async Task SelectSuiteModeAsync(string? mode)
+    {
+        // A null or empty mode is ignored. Navigation happens only after any save has finished.
+        if (!string.IsNullOrEmpty(mode))
+        {
+            CurrentSuiteMode = mode;
+            var cfg = _configManager.CurrentConfig;
+            if (cfg.LastSelectedMode != mode)
+            {
+                cfg.LastSelectedMode = mode;
+                await _configManager.SaveAsync(cfg);
+            }
+            SetNavigation(4);
+        }
+    }
+
+    [RelayCommand]
+    private void AcceptElevatedAutostart()
+    {
+        ShowElevatedAutostartPrompt = false;
+        // Setting the property runs OnUseElevatedTaskSchedulerAutostartChanged, which updates the
+        // scheduled task and saves the config.
+        UseElevatedTaskSchedulerAutostart = true;
+    }
+
+    [RelayCommand]
+    private void DeclineElevatedAutostart()
+    {
+        ShowElevatedAutostartPrompt = false;
+        UseElevatedTaskSchedulerAutostart = false;
+    }
+
+    [RelayCommand]
+    private void NavigateTo(int index)
+    {
+        SetNavigation(index);
+    }
+
+    [RelayCommand]
+    private void LaunchGame()
+    {
+        ExeLauncher_LaunchGame();
+    }
+
+    [RelayCommand]
+    private async Task BrowseGameOverrideAsync()
+    {
+        // GetTopLevel returns null when AppWindow is not attached to a visual tree. In that case
+        // the command does nothing.
+        var topLevel = TopLevel.GetTopLevel(this.AppWindow);
+        if (topLevel != null)
+        {
+            var files = await topLevel.StorageProvider.OpenFilePickerAsync(new Avalonia.Platform.Storage.FilePickerOpenOptions
+            {
+                Title = "Select Fallout 76 Executable (Galaxy64.exe)",
+                AllowMultiple = false,
+                FileTypeFilter = new[]
+                {
+                    new Avalonia.Platform.Storage.FilePickerFileType("Executables") { Patterns = new[] { "*.exe" } }
+                }
+            });
+            if (files != null && files.Count > 0)
+            {
+                // Picker items are addressed by URI. LocalPath turns a file URI into an
+                // operating-system path.
+                var selectedPath = files[0].Path.LocalPath;
+                GameExecutableOverride = selectedPath;
+                GameLocationSelector_SetManual(selectedPath);
+            }
+        }
+    }
+
+    [RelayCommand]
+    private async Task BrowseDocumentOverrideAsync()
+    {
+        var topLevel = TopLevel.GetTopLevel(this.AppWindow);
+        if (topLevel != null)
+        {
+            var options = new Avalonia.Platform.Storage.FolderPickerOpenOptions
+            {
+                Title = "Select Fallout 76 My Games Folder",
+                AllowMultiple = false
+            };
+            var folders = await topLevel.StorageProvider.OpenFolderPickerAsync(options);
+            if (folders != null && folders.Count > 0)
+            {
+                var selectedPath = folders[0].Path.LocalPath;
+
+                GameDocumentsOverride = selectedPath;
+                // Discovery is run again so that only the documents path comes from the picker.
+                // The executable is the discovered one, not GameExecutableOverride.
+                var foundPaths = _gamePathDiscovery.Discover();
+                var updated = new GamePaths
+                {
+                    GameExecutable = foundPaths.GameExecutable,
+                    DocumentsPath = selectedPath
+                };
+                GameLocationSelector_Update(updated);
+            }
+        }
+    }
+
+    [RelayCommand]
+    private void SaveAdvancedSettings()
+    {
+        // 1. Save config
+        var cfg = _configManager.CurrentConfig;
+        cfg.CustomGameExePath = GameExecutableOverride;
+        cfg.CustomGamePath = GameLocationSelector_ManualPath;
+        cfg.CustomDocumentsPath = GameDocumentsOverride;
+        cfg.EnableAutostart = EnableAutostart;
+        cfg.UseElevatedTaskSchedulerAutostart = UseElevatedTaskSchedulerAutostart;
+        cfg.StartMinimizedToTray = StartMinimizedToTray;
+        cfg.MinimizeToTrayOnClose = MinimizeToTrayOnClose;
+        _configManager.Save(cfg);
+
+        // 2. Update Documents path tracking if Docs were manually overridden
+        var currentPaths = GameLocationSelector_GetPaths();
+        // An empty documents path leaves the monitor's current path in place.
+        if (!string.IsNullOrEmpty(currentPaths.DocumentsPath))
+        {
+            _documentsMonitor.SetGameDocumentsPath(currentPaths.DocumentsPath);
+        }
+
+        // 3. Restart logs watchdog to reflect custom directory instantly
+        _logWatchdog.Stop();
+        if (VaultLogService != null)
+        {
+            if (VaultLogService.StartMonitoring())
+            {
+                // Wired is set only when StartMonitoring reports success. A failed start leaves it
+                // unchanged.
+                _logWatchdog.Wired = true;
+            }
+        }
+        _logWatchdog.Start();
+
+        // 4. Re-validate game paths overall
+        RefreshGameLocation();
+    }
+
+    [RelayCommand]
+    private void ResetPathsToDefault()
+    {
+        // The overrides are cleared before discovery so the selector shows only the auto-detected
+        // paths. The config stores empty strings, not null.
+        GameExecutableOverride = "";
+        GameDocumentsOverride = "";
+
+        var foundPaths = _gamePathDiscovery.Discover();
+        GameLocationSelector_Update(foundPaths);
+
+        // Persist reset
+        var cfg = _configManager.CurrentConfig;
+        cfg.CustomGameExePath = "";
+        cfg.CustomGamePath = "";
+        cfg.CustomDocumentsPath = "";
+        _configManager.Save(cfg);
+    }
+
+    [RelayCommand]
+    private void RefreshDiagnosticLogText()
+    {
+        DiagnosticLogText = _diagnosticService.GetLogText();
+    }
+
+    [RelayCommand]
+    private void ClearDiagnosticLogs()
+    {
+        _diagnosticService.ClearLog();
+        DiagnosticLogText = "Diagnostic logs cleared successfully.";
+    }
+
+    [RelayCommand]
+    private async Task BrowseGamePathAsync()
+    {
+        var topLevel = TopLevel.GetTopLevel(this.AppWindow);
+        if (topLevel != null)
+        {
+            var options = new Avalonia.Platform.Storage.FolderPickerOpenOptions
+            {
+                Title = "Select Fallout 76 Game Folder",
+                AllowMultiple = false
+            };
+            var folders = await topLevel.StorageProvider.OpenFolderPickerAsync(options);
+            if (folders != null && folders.Count > 0)
+            {
+                var selectedDir = folders[0].Path.LocalPath;
+                GameLocationSelector_SetManual(selectedDir);
+                _diagnosticService.Log($"Manual game path selected: {selectedDir}");
+            }
+        }
+    }
+
+    [RelayCommand]
+    private void RedetectGamePaths()
+    {
+        SuiteDetectionRefresh();
+        StatusMessage = "Game path detection refreshed.";
+    }
+
+    [RelayCommand]
+    private void RefreshModList()
+    {
+        ReloadModList();
+    }
+
+    [RelayCommand]
+    private void ChangeArchiveKey(string? key)
+    {
+        if (!string.IsNullOrEmpty(key))
+        {
+            ArchiveKeyManager_ActiveKey = key;
+            var cfg = _configManager.CurrentConfig;
+            // Detection refresh runs only when the key really changed, so selecting the active key
+            // again costs nothing.
+            if (cfg.ActiveFallout76IniArchive2Key != key)
+            {
+                cfg.ActiveFallout76IniArchive2Key = key;
+                _configManager.Save(cfg);
+                SuiteDetectionRefreshSync();
+            }
+        }
+    }
+
+    [RelayCommand]
+    private void ToggleMod(ModItemViewModel? item)
+    {
+        if (item != null)
+        {
+            item.IsActive = !item.IsActive;
+        }
+    }
+
+    [RelayCommand]
+    private void MoveModUp(ModItemViewModel? item)
+    {
+        // Load order indices start at 1, so index 1 is already the top entry. The swap happens
+        // only when an item holds exactly index - 1. A gap in the numbering makes the move do
+        // nothing.
+        if (item != null && item.LoadOrderIndex > 1)
+        {
+            var prevItem = Mods.FirstOrDefault(m => m.LoadOrderIndex == item.LoadOrderIndex - 1);
+            if (prevItem != null)
+            {
+                // Only the two LoadOrderIndex values are exchanged. The order of the items inside
+                // Mods is left as it is.
+                var tempIndex = item.LoadOrderIndex;
+                item.LoadOrderIndex = prevItem.LoadOrderIndex;
+                prevItem.LoadOrderIndex = tempIndex;
+            }
+        }
+    }
+
+    [RelayCommand]
+    private void MoveModDown(ModItemViewModel? item)
+    {
+        // Mods.Count is the upper bound, which assumes the indices run without gaps from 1 to
+        // Count.
+        if (item != null && item.LoadOrderIndex < Mods.Count)
+        {
+            var nextItem = Mods.FirstOrDefault(m => m.LoadOrderIndex == item.LoadOrderIndex + 1);
+            if (nextItem != null)
+            {
+                var tempIndex = item.LoadOrderIndex;
+                item.LoadOrderIndex = nextItem.LoadOrderIndex;
+                nextItem.LoadOrderIndex = tempIndex;
+            }
+        }
+    }
+
+    [RelayCommand]
+    private void ScanConflicts()
+    {
+        IsScanning = true;
+        // Results are keyed by file path. Every mod whose Paths contains a conflicting path is
+        // collected.
+        _lastConflictResults = _modScanner.ReadConflicts();
+        
+        ConflictingMods.Clear();
+        if (_lastConflictResults.Any())
+        {
+            var conflictingFiles = _lastConflictResults.Select(x => x.Key).ToList();
+            
+            foreach (var conflict in conflictingFiles)
+            {
+                // Find all loaded mods that provide this conflicting file path
+                var providers = Mods.Where(m => m.Paths.Contains(conflict)).ToList();
+                foreach (var m in providers)
+                {
+                    // A mod that provides several conflicting files would otherwise be listed once
+                    // per file.
+                    if (!ConflictingMods.Contains(m))
+                        ConflictingMods.Add(m);
+                }
+            }
+        }
+
+        HasConflicts = ConflictingMods.Count > 0;
+        StatusMessage = $"Scan complete. Found {ConflictingMods.Count} conflicting assets in {ConflictedFilesCount} files/counts.";
+        _diagnosticService.Log(StatusMessage);
+
+        IsScanning = false;
+    }
+
+    [RelayCommand]
+    private void SaveProfile()
+    {
+        string path = _modProfileManager.SaveProfile(ModManager_PluginsFilePath, ArchiveKeyManager_ActiveKey);
+        StatusMessage = $"Load Order profile saved to local path: {path}";
+    }
+
+    [RelayCommand]
+    private void LoadProfile()
+    {
+        if (_modProfileManager.LoadProfile(out var files, out var key))
+        {
+            ArchiveKeyManager_ActiveKey = key;
+            string pluginsPath = ModManager_PluginsFilePath;
+            // The whole plugins file is replaced by the profile's list before the mod list is
+            // reloaded from it.
+            File.WriteAllLines(pluginsPath, files);
+            ReloadModList();
+            StatusMessage = $"Successfully restored profile from fallout76_load_order_profile.json.";
+            _diagnosticService.Log(StatusMessage);
+        }
+        else
+        {
+            StatusMessage = "No profile JSON found on disk. Save a profile first.";
+        }
+    }
+
+    [RelayCommand]
+    private void DeleteProfile()
+    {
+        _modProfileManager.DeleteProfile();
+        StatusMessage = "Profile configuration removed.";
+    }
+
+    [RelayCommand]
+    private async Task InstallModAsync()
+    {
+        var topLevel = TopLevel.GetTopLevel(this.AppWindow);
+        if (topLevel != null)
+        {
+            var files = await topLevel.StorageProvider.OpenFilePickerAsync(new Avalonia.Platform.Storage.FilePickerOpenOptions
+            {
+                Title = "Select Mod File(s) to Install",
+                AllowMultiple = true,
+                FileTypeFilter = new[]
+                {
+                    new Avalonia.Platform.Storage.FilePickerFileType("Fallout 76 Mod Packages") { Patterns = new[] { "*.ba2", "*.esm", "*.esl", "*.esp" } }
+                }
+            });
+            if (files != null && files.Count > 0)
+            {
+                var filesList = files.Select(f => f.Path.LocalPath).ToList();
+                int copiedCount = await _modInstaller.InstallAsync(filesList, AppContext.BaseDirectory);
+                // When no file was copied, the status message and the mod list are left untouched.
+                if (copiedCount > 0)
+                {
+                    StatusMessage = $"Successfully installed {copiedCount} files to the Data folder.";
+                    _diagnosticService.Log(StatusMessage);
+                    ReloadModList();
+                }
+            }
+        }
+    }
+
+    [RelayCommand]
+    private void ApplyPreset(string? presetKey)
+    {
+        // The max and min callbacks ignore their argument and set fixed Pipboy colours. For
+        // example, 0x76 / 255.0 is about 0.463.
+        string? warning = _presetManager.Apply(
+            presetKey,
+            isQuickboy => IsQuickboyMode = isQuickboy,
+            max =>
+            {
+                PipboyRed = 0x76 / 255.0;
+                PipboyGreen = 0xFF / 255.0;
+                PipboyBlue = 0x96 / 255.0;
+            },
+            min =>
+            {
+                PipboyRed = 0x08 / 255.0;
+                PipboyGreen = 0x60 / 255.0;
+                PipboyBlue = 0x15 / 255.0;
+            });
+
+        if (warning != null)
+        {
+            StatusMessage = warning;
+        }
+        else
+        {
+            StatusMessage = $"Applied visual preset: {presetKey}.";
+            _diagnosticService.Log(StatusMessage);
+        }
+
+        // Persist changes to configuration
+        var cfg = _configManager.CurrentConfig;
+        cfg.IsQuickboyMode = IsQuickboyMode;
+        cfg.PipboyRed = PipboyRed;
+        cfg.PipboyGreen = PipboyGreen;
+        cfg.PipboyBlue = PipboyBlue;
+        cfg.IsSpotlightActive = IsSpotlightActive;
+        cfg.SpotlightRed = SpotlightRed;
+        cfg.SpotlightGreen = SpotlightGreen;
+        cfg.SpotlightBlue = SpotlightBlue;
+        cfg.SpotlightIntensity = SpotlightIntensity;
+        cfg.SpotlightRadius = SpotlightRadius;
+        cfg.LastSelectedPreset = presetKey;
+        _configManager.Save(cfg);
+    }
+
+    [RelayCommand]
+    private void ApplyQoLSettings()
+    {
+        var result = _qolManager.Apply(
+            BorderlessWindow,
+            DisableIntro,
+            DisableBattleNetWelcome,
+            SkipAllIntroMovies,
+            UnlockFpsUncap,
+            DisableVsync,
+            SescRestorer);
+
+        // HasSescRestored is only ever set to true here, never back to false.
+        if (SescRestorer)
+            HasSescRestored = true;
+
+        StatusMessage = result.Warning != null 
+            ? $"Failed to apply settings: {result.Warning}" 
+            : $"Applied {result.AppliedCount} customized preference settings successfully.";
+        _diagnosticService.Log(StatusMessage);
+    }
+
+    [RelayCommand]
+    private async Task Load76FeedAsync()
+    {
+        try
+        {
+            // Perform real-time asynchronous HTTP GET request to retrieve RSS 2.0 XML
+            _diagnosticService.Log("Dispatching HTTP GET request to Bethesda.net/feeds/v2/gamenews.rss...");
+            var httpClient = App.Services.GetRequiredService<IHttpClientService>();
+            string responseXml = await httpClient.GetRssFeedXmlAsync();
+
+            var feedService = App.Services.GetRequiredService<IPatchNotesService>();
+            var items = await feedService.FetchPatchNotesAsync(window: null!);
+
+            F76NewsItems.Clear();
+            foreach (var item in items)
+            {
+                F76NewsItems.Add(item);
+            }
+
+            _diagnosticService.Log($"Fetched and parsed {F76NewsItems.Count} dynamic F76 developer news patch updates from Bethesda.net RSS 2.0 API.");
+        }
+        catch (Exception ex)
+        {
+            _diagnosticService.Log($"Error retrieving RSS news feed payload: {ex.Message}");
+            // A failed fetch replaces the list with a single error entry, so the view never shows
+            // stale items.
+            F76NewsItems.Clear();
+            F76NewsItems.Add(new F76NewsItem { Title = "Error loading feed", PostTime = "Failed", CleanBody = ex.Message });
+        }
+    }
+
+    [RelayCommand]
+    private void ShowDashboard()
+    {
+        SetNavigation(0);
+    }
+
+    [RelayCommand]
+    private void RunQuickOptimize()
+    {
+        // Returns before any toggle is touched, so a blocked optimize changes no settings.
+        if (WindowedModeCompatibilityWarning)
+        {
+            StatusMessage = "Cannot optimize windowed mode: executable patch is active.";
+            _diagnosticService.Log(StatusMessage);
+            return;
+        }
+
+        BorderlessWindow = true;
+        DisableIntro = true;
+        DisableBattleNetWelcome = true;
+        SkipAllIntroMovies = false;
+        UnlockFpsUncap = true;
+        DisableVsync = false;
+        ClearFocusLossThrottleCap = true;
+        DisableMenuAudio = false;
+        ClearCaveSunBlackoutBug = true;
+        EnableKeyboardChatPopup = true;
+        SescRestorer = true;
+        OneClickDownload = true;
+
+        // Both calls overwrite StatusMessage. The message set below replaces both of them.
+        ApplyQoLSettings();
+        ApplyPreset("MaxQospy");
+
+        StatusMessage = "Quick-Optimize settings applied successfully! Double-click graphics manager agent icon in tray to open JIP Surge graphics panel.";
+        _diagnosticService.Log(StatusMessage);
+    }
+
+    [RelayCommand]
+    private async void CheckUpdates()
+    {
+        IsCheckingUpdates = true;
+        try
+        {
+            const string repoOwner = "BrinoLin";
+            const string repoName = "Fallout76-System-Configuration";
+            const string currentVersion = "v1.3.5";
+
+            _diagnosticService.Log($"Checking for suite updates on GitHub releases API (https://api.github.com/repos/{repoOwner}/{repoName}/releases/latest)...");
+
+            // Perform real GitHub API network request using HttpClient.
+            using var httpClient = new HttpClient();
+            // The GitHub API rejects requests that carry no User-Agent header.
+            httpClient.DefaultRequestHeaders.Add("User-Agent", $"F76-System-Configuration/{currentVersion} (Desktop Client)");
+            var response = await httpClient.GetAsync($"https://api.github.com/repos/{repoOwner}/{repoName}/releases/latest");
+
+            if (response.IsSuccessStatusCode)
+            {
+                var jsonStr = await response.Content.ReadAsStringAsync();
+                using var doc = System.Text.Json.JsonDocument.Parse(jsonStr);
+                var root = doc.RootElement;
+
+                // GetProperty throws KeyNotFoundException when "tag_name" or "name" is absent, and
+                // the outer catch reports that as a failed check. A null tag falls back to the
+                // current version, which reports no update.
+                string latestVersion = root.GetProperty("tag_name").GetString() ?? currentVersion;
+                string releaseName = root.GetProperty("name").GetString() ?? $"Update {latestVersion}";
+                string releaseBody = root.TryGetProperty("body", out var bodyProp) ? (bodyProp.GetString() ?? "No release notes available.") : "No release notes available.";
+                string releaseAssetUrl = "";
+
+                if (root.TryGetProperty("assets", out var assetsProp) && assetsProp.ValueKind == System.Text.Json.JsonValueKind.Array)
+                {
+                    foreach (var asset in assetsProp.EnumerateArray())
+                    {
+                        // The first asset whose name ends in ".exe" wins. EndsWith(string) is
+                        // case-sensitive, so ".EXE" does not match. With no match, ReleaseAssetUrl
+                        // is set to an empty string.
+                        if (asset.TryGetProperty("name", out var nameProp) && (nameProp.GetString()?.EndsWith(".exe") ?? false))
+                        {
+                            if (asset.TryGetProperty("browser_download_url", out var urlProp))
+                            {
+                                releaseAssetUrl = urlProp.GetString() ?? "";
+                                break;
+                            }
+                        }
+                    }
+                }
+
+                // Argument order matters: the installed version goes first and the fetched tag
+                // second.
+                bool isUpdateAvailable = IsVersionNewer(currentVersion, latestVersion);
+
+                LatestVersion = latestVersion;
+                ReleaseName = releaseName;
+                ReleaseBody = releaseBody;
+                ReleaseAssetUrl = releaseAssetUrl;
+                IsUpdateAvailable = isUpdateAvailable;
+
+                if (IsUpdateAvailable)
+                {
+                    UpdateDialogText = $"Version {LatestVersion} of F76 System Configuration is available! (You have {currentVersion}).\n\n{ReleaseBody}";
+                    IsUpdateDialogOpen = true;
+                    StatusMessage = $"Update available on GitHub: {LatestVersion}.";
+                    _diagnosticService.Log(StatusMessage);
+                }
+                else
+                {
+                    StatusMessage = $"You are running the latest version ({currentVersion}).";
+                    _diagnosticService.Log(StatusMessage);
+                }
+            }
+            else if (response.StatusCode == System.Net.HttpStatusCode.NotFound)
+            {
+                StatusMessage = $"No GitHub releases found for {repoOwner}/{repoName}. You are running the current local build ({currentVersion}).";
+                _diagnosticService.Log(StatusMessage);
+            }
+            else
+            {
+                StatusMessage = $"Failed to check for updates: GitHub API returned {response.StatusCode}.";
+                _diagnosticService.Log(StatusMessage);
+            }
+        }
+        catch (Exception ex)
+        {
+            StatusMessage = $"Failed to check for updates: {ex.Message}";
+            _diagnosticService.Log(StatusMessage);
+        }
+        finally
+        {
+            // Runs on success, HTTP failure and exception alike, so the busy flag is always
+            // cleared.
+            IsCheckingUpdates = false;
+        }
+    }
+
+    /// <summary>
+    /// Strips a leading "v" or "V" from both tags and compares them as System.Version values, so
+    /// "v1.3.5" against "v1.4.0" compares 1.3.5 with 1.4.0 and returns true. Version needs two to
+    /// four numeric parts, so a tag like "1.4.0-beta" or "7" throws.
+    /// </summary>
+    private bool IsVersionNewer(string current, string latest)
+    {
+        try
+        {
+            string c = current.TrimStart('v', 'V');
+            string l = latest.TrimStart('v', 'V');
+            var vCurrent = new Version(c);
+            var vLatest = new Version(l);
+            return vLatest > vCurrent;
+        }
+        catch
+        {
+            // When either tag fails to parse, the raw tags are compared character by character,
+            // ignoring case, so the result holds only for tags of the same shape.
+            return string.Compare(latest, current, StringComparison.OrdinalIgnoreCase) > 0;
+        }
+    }
+
+    [RelayCommand]
+    private void ExitApp()
+    {
+        // Environment.Exit ends the process directly, bypassing the window close path, including
+        // minimize-to-tray on close.
+        Environment.Exit(0);
+    }
+
+    #endregion
+}

@@ -1,0 +1,7 @@
+using Avalonia.Controls;
+
+namespace SelreRio.UI.Views;
+
+public partial class MainWindow : Window
+{
+}
