@@ -103,6 +103,11 @@ namespace SelreRio.Core.Services
             }
         }
 
+        /// <summary>
+        /// Save on a worker thread, for callers on the UI thread.
+        /// </summary>
+        public Task SaveAsync(AppConfig? config = null) => Task.Run(() => Save(config));
+
         public void ResetToDefaults()
         {
             CurrentConfig = new AppConfig();

@@ -91,7 +91,7 @@ public class GameMonitorService
 
             _optimizationService.SetSkipIntro(config.SkipIntro);
             _optimizationService.SetDisableMouseAccel(config.DisableMouseAccel);
-            _optimizationService.SetMotionBlur(config.DisableMotionBlur);
+            _optimizationService.SetMotionBlur(!config.DisableMotionBlur);
 
             DiagnosticLogger.Log($"Applied performance preset '{config.SelectedPreset}' and custom QoL INI settings on Fallout 76 launch.", "INFO");
         }

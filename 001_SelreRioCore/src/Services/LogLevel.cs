@@ -1,0 +1,11 @@
+namespace SelreRio.Core.Services;
+
+public enum LogLevel
+{
+    Trace,
+    Debug,
+    Info,
+    Warn,
+    Error,
+    Fatal
+}
