@@ -9,13 +9,14 @@ namespace SelreRio.Core.Services
 {
     public class IniManager
     {
-        private readonly string _customIniPath;
-        private readonly string _prefsIniPath;
+        private string _customIniPath;
+        private string _prefsIniPath;
 
         private IniDocument _customIni = new IniDocument();
         private IniDocument _prefsIni = new IniDocument();
 
         public IniDocument CustomIni => _customIni;
+        public string CustomIniPath => _customIniPath;
         public IniDocument PrefsIni => _prefsIni;
 
         public const string Archive2ListKey = "sResourceArchive2List";
@@ -27,6 +28,17 @@ namespace SelreRio.Core.Services
         {
             _customIniPath = customIniPath;
             _prefsIniPath = prefsIniPath;
+            Reload();
+        }
+
+        /// <summary>
+        /// Points every service that shares this manager at the INI files of another Documents folder.
+        /// </summary>
+        public void SetGameDocumentsPath(string documentsPath)
+        {
+            var paths = new GamePathInfo { DocumentsDirectory = documentsPath };
+            _customIniPath = paths.CustomIniPath;
+            _prefsIniPath = paths.PrefsIniPath;
             Reload();
         }
 

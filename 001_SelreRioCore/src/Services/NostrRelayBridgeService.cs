@@ -3,7 +3,9 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net.WebSockets;
+using System.Security.Cryptography;
 using System.Text;
+using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
@@ -27,10 +29,13 @@ namespace SelreRio.Core.Services
         private readonly SelreRio.Core.Crypto.NostrIdentity _identity;
         private ClientWebSocket _webSocket;
         private ConcurrentDictionary<string, List<NostrMessage>> _channelMessages = new();
+        private readonly string _relayUrl;
+        private const string ChannelTagPrefix = "f76-";
 
-        public NostrRelayBridgeService(SelreRio.Core.Crypto.NostrIdentity identity)
+        public NostrRelayBridgeService(SelreRio.Core.Crypto.NostrIdentity identity, string relayUrl = "ws://203.0.113.41")
         {
             _identity = identity;
+            _relayUrl = relayUrl;
             _webSocket = new ClientWebSocket();
         }
 
@@ -38,7 +43,7 @@ namespace SelreRio.Core.Services
         {
             try
             {
-                await _webSocket.ConnectAsync(new Uri("ws://203.0.113.41"), ct);
+                await _webSocket.ConnectAsync(new Uri(_relayUrl), ct);
                 _ = ReceiveLoopAsync(ct);
                 await SubscribeAsync(ct);
             }
@@ -58,14 +63,61 @@ namespace SelreRio.Core.Services
         private async Task ReceiveLoopAsync(CancellationToken ct)
         {
             var buffer = new byte[4096];
+            var message = new List<byte>();
             while (_webSocket.State == WebSocketState.Open && !ct.IsCancellationRequested)
             {
                 var result = await _webSocket.ReceiveAsync(new ArraySegment<byte>(buffer), ct);
-                if (result.MessageType == WebSocketMessageType.Text)
+                message.AddRange(buffer.Take(result.Count));
+                if (result.MessageType == WebSocketMessageType.Text && result.EndOfMessage)
                 {
-                    var json = Encoding.UTF8.GetString(buffer, 0, result.Count);
+                    var json = Encoding.UTF8.GetString(message.ToArray());
+                    StoreReceivedEvent(json);
+                }
+                if (result.EndOfMessage) message.Clear();
+            }
+        }
+
+        /// <summary>
+        /// Keeps a relay's ["EVENT", subscription, event] under the channel of its "f76-" tag.
+        /// </summary>
+        private void StoreReceivedEvent(string json)
+        {
+            try
+            {
+                using var doc = JsonDocument.Parse(json);
+                var frame = doc.RootElement;
+                if (frame.ValueKind != JsonValueKind.Array || frame.GetArrayLength() < 3 || frame[0].GetString() != "EVENT") return;
+
+                var msg = frame[2].Deserialize<NostrMessage>();
+                var channelTag = msg?.tags.FirstOrDefault(t => t.Length > 1 && t[0] == "t" && t[1].StartsWith(ChannelTagPrefix));
+                if (msg != null && channelTag != null)
+                {
+                    AddMessage(channelTag[1].Substring(ChannelTagPrefix.Length), msg);
                 }
             }
+            catch (JsonException ex)
+            {
+                Console.WriteLine("Nostr relay sent malformed JSON: " + ex.Message);
+            }
+        }
+
+        private void AddMessage(string channel, NostrMessage msg)
+        {
+            var msgs = _channelMessages.GetOrAdd(channel, _ => new List<NostrMessage>());
+            lock (msgs)
+            {
+                if (!msgs.Any(m => m.id == msg.id)) msgs.Add(msg);
+            }
+        }
+
+        /// <summary>
+        /// The event id: lowercase hex SHA256 of [0, pubkey, created_at, kind, tags, content].
+        /// </summary>
+        private static string ComputeEventId(NostrMessage msg)
+        {
+            var serialized = JsonSerializer.Serialize(new object[] { 0, msg.pubkey, msg.created_at, msg.kind, msg.tags, msg.content },
+                new JsonSerializerOptions { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping });
+            return Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(serialized))).ToLowerInvariant();
         }
 
         private async Task SendStringAsync(string data, CancellationToken ct)
@@ -76,7 +128,10 @@ namespace SelreRio.Core.Services
 
         public IEnumerable<NostrMessage> GetMessages(string channel)
         {
-            if (_channelMessages.TryGetValue(channel, out var msgs)) return msgs.TakeLast(10);
+            if (_channelMessages.TryGetValue(channel, out var msgs))
+            {
+                lock (msgs) return msgs.TakeLast(10).ToList();
+            }
             return Array.Empty<NostrMessage>();
         }
 
@@ -88,17 +143,15 @@ namespace SelreRio.Core.Services
                 created_at = DateTimeOffset.UtcNow.ToUnixTimeSeconds(),
                 kind = 1,
                 content = text,
-                tags = new[] { new[] { "t", "f76-" + channel } }
+                tags = new[] { new[] { "t", ChannelTagPrefix + channel } }
             };
-            msg.sig = "dummy_sig";
+            msg.id = ComputeEventId(msg);
+            msg.sig = _identity.Sign(msg.id);
 
             var eventMsg = JsonSerializer.Serialize(new object[] { "EVENT", msg });
             await SendStringAsync(eventMsg, CancellationToken.None);
 
-            if (!_channelMessages.ContainsKey(channel))
-                _channelMessages[channel] = new List<NostrMessage>();
-
-            _channelMessages[channel].Add(msg);
+            AddMessage(channel, msg);
         }
     }
 }
