@@ -57,6 +57,7 @@ public class App : Application
             {
                 DataContext = MainViewModel
             };
+            MainViewModel.AppWindow = window;
 
             // Restores a minimised window and brings it to the front, not just making it visible.
             MainViewModel.ShowMainWindowAction = () =>
@@ -76,6 +77,9 @@ public class App : Application
             desktop.MainWindow = window;
             SetupTrayIcon(window);
         }
+
+        // Applies the configured preset and QoL settings whenever the game starts.
+        Services?.GetRequiredService<GameMonitorService>().StartMonitoring();
 
         base.OnFrameworkInitializationCompleted();
     }

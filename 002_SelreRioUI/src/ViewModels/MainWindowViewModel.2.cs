@@ -4,16 +4,17 @@ using System.Linq;
 using System.Net.Http;
 using System.Threading.Tasks;
 using System.Timers;
+using System.Collections.ObjectModel;
+using System.Diagnostics;
 using Avalonia.Controls;
+using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using SelreRio.Core.Models;
-using SelreRio.Core.Services.Modding;
-using SelreRio.Core.Services.Performance;
-using SelreRio.Core.Services.System;
-using SelreRio.Core.Services.Engine;
-using SelreRio.Core.Services.Network;
+using SelreRio.Core.Services;
 using Microsoft.Extensions.DependencyInjection;
+// The view model's diagnostic service is the process-wide DiagnosticLogger.
+using _diagnosticService = SelreRio.Core.Services.DiagnosticLogger;
 
 namespace SelreRio.UI.ViewModels;
 
@@ -114,12 +115,12 @@ public partial class MainWindowViewModel : ViewModelBase
 
     partial void OnSelectedModCategoryFilterChanged(string value)
     {
-        FilterModBrowserItems();
+        ApplyCatalogFilter();
     }
 
     partial void OnModBrowserSearchQueryChanged(string value)
     {
-        FilterModBrowserItems();
+        ApplyCatalogFilter();
     }
 
     partial void OnIsQuickboyModeChanged(bool value)
@@ -313,13 +314,13 @@ public partial class MainWindowViewModel : ViewModelBase
     [RelayCommand]
     private void RefreshDiagnosticLogText()
     {
-        DiagnosticLogText = _diagnosticService.GetLogText();
+        DiagnosticLogText = _diagnosticService.GetFullLogText();
     }
 
     [RelayCommand]
     private void ClearDiagnosticLogs()
     {
-        _diagnosticService.ClearLog();
+        _diagnosticService.Clear();
         DiagnosticLogText = "Diagnostic logs cleared successfully.";
     }
 
@@ -380,7 +381,8 @@ public partial class MainWindowViewModel : ViewModelBase
     {
         if (item != null)
         {
-            item.IsActive = !item.IsActive;
+            item.IsEnabled = !item.IsEnabled;
+            ApplyLoadOrder(item);
         }
     }
 
@@ -390,16 +392,17 @@ public partial class MainWindowViewModel : ViewModelBase
         // Load order indices start at 1, so index 1 is already the top entry. The swap happens
         // only when an item holds exactly index - 1. A gap in the numbering makes the move do
         // nothing.
-        if (item != null && item.LoadOrderIndex > 1)
+        if (item != null && item.LoadOrder > 1)
         {
-            var prevItem = Mods.FirstOrDefault(m => m.LoadOrderIndex == item.LoadOrderIndex - 1);
+            var prevItem = Mods.FirstOrDefault(m => m.LoadOrder == item.LoadOrder - 1);
             if (prevItem != null)
             {
-                // Only the two LoadOrderIndex values are exchanged. The order of the items inside
-                // Mods is left as it is.
-                var tempIndex = item.LoadOrderIndex;
-                item.LoadOrderIndex = prevItem.LoadOrderIndex;
-                prevItem.LoadOrderIndex = tempIndex;
+                // Only the two LoadOrder values are exchanged; ApplyLoadOrder then writes the INI
+                // list and sorts Mods to match.
+                var tempIndex = item.LoadOrder;
+                item.LoadOrder = prevItem.LoadOrder;
+                prevItem.LoadOrder = tempIndex;
+                ApplyLoadOrder(item);
             }
         }
     }
@@ -409,14 +412,15 @@ public partial class MainWindowViewModel : ViewModelBase
     {
         // Mods.Count is the upper bound, which assumes the indices run without gaps from 1 to
         // Count.
-        if (item != null && item.LoadOrderIndex < Mods.Count)
+        if (item != null && item.LoadOrder < Mods.Count)
         {
-            var nextItem = Mods.FirstOrDefault(m => m.LoadOrderIndex == item.LoadOrderIndex + 1);
+            var nextItem = Mods.FirstOrDefault(m => m.LoadOrder == item.LoadOrder + 1);
             if (nextItem != null)
             {
-                var tempIndex = item.LoadOrderIndex;
-                item.LoadOrderIndex = nextItem.LoadOrderIndex;
-                nextItem.LoadOrderIndex = tempIndex;
+                var tempIndex = item.LoadOrder;
+                item.LoadOrder = nextItem.LoadOrder;
+                nextItem.LoadOrder = tempIndex;
+                ApplyLoadOrder(item);
             }
         }
     }
@@ -427,12 +431,12 @@ public partial class MainWindowViewModel : ViewModelBase
         IsScanning = true;
         // Results are keyed by file path. Every mod whose Paths contains a conflicting path is
         // collected.
-        _lastConflictResults = _modScanner.ReadConflicts();
+        _lastConflictResults = _modScanner.DetectConflicts(Mods.Select(m => m.Model), DataFolderPath);
         
         ConflictingMods.Clear();
         if (_lastConflictResults.Any())
         {
-            var conflictingFiles = _lastConflictResults.Select(x => x.Key).ToList();
+            var conflictingFiles = _lastConflictResults.Select(x => x.FilePath).ToList();
             
             foreach (var conflict in conflictingFiles)
             {
@@ -458,20 +462,25 @@ public partial class MainWindowViewModel : ViewModelBase
     [RelayCommand]
     private void SaveProfile()
     {
-        string path = _modProfileManager.SaveProfile(ModManager_PluginsFilePath, ArchiveKeyManager_ActiveKey);
+        var archives = CurrentArchiveList();
+        File.WriteAllLines(ModManager_PluginsFilePath, archives);
+        _modProfileManager.SaveProfile(new ModProfile { Name = LoadOrderProfileName, TargetArchiveKey = ArchiveKeyManager_ActiveKey, EnabledMods = archives });
+        string path = Path.Combine(_modProfileManager.ProfilesDirectory, LoadOrderProfileName + ".json");
         StatusMessage = $"Load Order profile saved to local path: {path}";
     }
 
     [RelayCommand]
     private void LoadProfile()
     {
-        if (_modProfileManager.LoadProfile(out var files, out var key))
+        if (_modProfileManager.LoadProfile(LoadOrderProfileName) is { } profile)
         {
+            var (files, key) = (profile.EnabledMods, profile.TargetArchiveKey);
             ArchiveKeyManager_ActiveKey = key;
             string pluginsPath = ModManager_PluginsFilePath;
-            // The whole plugins file is replaced by the profile's list before the mod list is
-            // reloaded from it.
+            // The whole plugins file and the INI's archive list are replaced by the profile's
+            // list before the mod list is reloaded.
             File.WriteAllLines(pluginsPath, files);
+            WriteArchiveList(files);
             ReloadModList();
             StatusMessage = $"Successfully restored profile from fallout76_load_order_profile.json.";
             _diagnosticService.Log(StatusMessage);
@@ -485,7 +494,7 @@ public partial class MainWindowViewModel : ViewModelBase
     [RelayCommand]
     private void DeleteProfile()
     {
-        _modProfileManager.DeleteProfile();
+        _modProfileManager.DeleteProfile(LoadOrderProfileName);
         StatusMessage = "Profile configuration removed.";
     }
 
@@ -780,9 +789,245 @@ public partial class MainWindowViewModel : ViewModelBase
     [RelayCommand]
     private void ExitApp()
     {
-        // Environment.Exit ends the process directly, bypassing the window close path, including
-        // minimize-to-tray on close.
-        Environment.Exit(0);
+        // The app's exit closes the window for real (saving its state) and ends the desktop
+        // lifetime; without a window the process ends directly.
+        if (ExitApplicationAction != null)
+            ExitApplicationAction();
+        else
+            Environment.Exit(0);
+    }
+
+    #endregion
+
+    #region Services and state the commands above use
+
+    private const string LoadOrderProfileName = "fallout76_load_order_profile";
+
+    private ConfigManager _configManager = null!;
+    private AutostartManager _autostartManager = null!;
+    private ITaskSchedulerManager _taskSchedulerManager = null!;
+    private GamePathDiscovery _gamePathDiscovery = null!;
+    /// <summary>
+    /// The INI manager every INI service shares; pointing it at a Documents folder points them all.
+    /// </summary>
+    private IniManager _documentsMonitor = null!;
+    private LogWatchdog _logWatchdog = null!;
+    private ConflictManager _modScanner = null!;
+    private ProfileManager _modProfileManager = null!;
+    private IModService _modInstaller = null!;
+    private VisualPresetManager _presetManager = null!;
+    private QoLManager _qolManager = null!;
+    private List<ModConflict> _lastConflictResults = new();
+
+    public VaultLogService? VaultLogService { get; private set; }
+
+    [ObservableProperty] private bool _enableAutostart;
+    [ObservableProperty] private bool _useElevatedTaskSchedulerAutostart;
+    [ObservableProperty] private bool _startMinimizedToTray;
+    [ObservableProperty] private bool _minimizeToTrayOnClose;
+    [ObservableProperty] public partial bool ShowElevatedAutostartPrompt { get; set; }
+    [ObservableProperty] public partial string CurrentSuiteMode { get; set; } = string.Empty;
+    [ObservableProperty] public partial string StatusMessage { get; set; } = "Ready.";
+    [ObservableProperty] public partial string DiagnosticLogText { get; set; } = string.Empty;
+    [ObservableProperty] public partial string ArchiveKeyManager_ActiveKey { get; set; } = IniManager.Archive2ListKey;
+
+    [ObservableProperty] public partial string GameExecutableOverride { get; set; } = string.Empty;
+    [ObservableProperty] public partial string GameDocumentsOverride { get; set; } = string.Empty;
+    [ObservableProperty] public partial string GameLocationSelector_ManualPath { get; set; } = string.Empty;
+    [ObservableProperty] public partial string GameLocationSelector_ExecutablePath { get; set; } = string.Empty;
+    [ObservableProperty] public partial string GameLocationSelector_DocumentsPath { get; set; } = string.Empty;
+
+    [ObservableProperty] public partial bool BorderlessWindow { get; set; }
+    [ObservableProperty] public partial bool DisableIntro { get; set; }
+    [ObservableProperty] public partial bool DisableBattleNetWelcome { get; set; }
+    [ObservableProperty] public partial bool SkipAllIntroMovies { get; set; }
+    [ObservableProperty] public partial bool UnlockFpsUncap { get; set; }
+    [ObservableProperty] public partial bool DisableVsync { get; set; }
+    [ObservableProperty] public partial bool SescRestorer { get; set; }
+    [ObservableProperty] public partial bool HasSescRestored { get; set; }
+    [ObservableProperty] public partial bool ClearFocusLossThrottleCap { get; set; }
+    [ObservableProperty] public partial bool DisableMenuAudio { get; set; }
+    [ObservableProperty] public partial bool ClearCaveSunBlackoutBug { get; set; }
+    [ObservableProperty] public partial bool EnableKeyboardChatPopup { get; set; }
+    [ObservableProperty] public partial bool OneClickDownload { get; set; }
+    [ObservableProperty] public partial bool WindowedModeCompatibilityWarning { get; set; }
+
+    [ObservableProperty] public partial bool IsCheckingUpdates { get; set; }
+    [ObservableProperty] public partial string ReleaseName { get; set; } = string.Empty;
+    [ObservableProperty] public partial string ReleaseBody { get; set; } = string.Empty;
+    [ObservableProperty] public partial string ReleaseAssetUrl { get; set; } = string.Empty;
+    [ObservableProperty] public partial bool IsUpdateDialogOpen { get; set; }
+    [ObservableProperty] public partial string UpdateDialogText { get; set; } = string.Empty;
+
+    public ObservableCollection<F76NewsItem> F76NewsItems { get; } = new();
+    public ObservableCollection<ModItemViewModel> ConflictingMods { get; } = new();
+    public int ConflictedFilesCount => _lastConflictResults.Count;
+
+    private string DataFolderPath => Path.Combine(GamePath, "Data");
+
+    /// <summary>
+    /// A plain-text copy of the load order that the profile commands write beside the config.
+    /// </summary>
+    public string ModManager_PluginsFilePath => Path.Combine(Path.GetDirectoryName(_configManager.ConfigFilePath)!, "plugins.txt");
+
+    /// <summary>
+    /// Takes the shared services from the app's container and the saved choices from its config.
+    /// </summary>
+    private void InitializeServices(IServiceProvider services)
+    {
+        _configManager = services.GetRequiredService<ConfigManager>();
+        _autostartManager = services.GetRequiredService<AutostartManager>();
+        _taskSchedulerManager = services.GetRequiredService<ITaskSchedulerManager>();
+        _gamePathDiscovery = services.GetRequiredService<GamePathDiscovery>();
+        _documentsMonitor = services.GetRequiredService<IniManager>();
+        _logWatchdog = services.GetRequiredService<LogWatchdog>();
+        _modScanner = services.GetRequiredService<ConflictManager>();
+        _modProfileManager = services.GetRequiredService<ProfileManager>();
+        _modInstaller = services.GetRequiredService<IModService>();
+        _presetManager = services.GetRequiredService<VisualPresetManager>();
+        _qolManager = services.GetRequiredService<QoLManager>();
+        _iniLivePreview = services.GetRequiredService<IniLivePreviewService>();
+        VaultLogService = services.GetRequiredService<VaultLogService>();
+
+        var cfg = _configManager.CurrentConfig;
+        // The backing fields are set so that loading the saved choices does not re-apply them.
+        _enableAutostart = cfg.EnableAutostart;
+        _useElevatedTaskSchedulerAutostart = cfg.UseElevatedTaskSchedulerAutostart;
+        _startMinimizedToTray = cfg.StartMinimizedToTray;
+        _minimizeToTrayOnClose = cfg.MinimizeToTrayOnClose;
+        ArchiveKeyManager_ActiveKey = cfg.ActiveFallout76IniArchive2Key;
+        CurrentSuiteMode = cfg.LastSelectedMode;
+        GameExecutableOverride = cfg.CustomGameExePath;
+        GameDocumentsOverride = cfg.CustomDocumentsPath;
+        GameLocationSelector_ManualPath = cfg.CustomGamePath;
+        GameLocationSelector_Update(_gamePathDiscovery.Discover());
+
+        _logWatchdog.LineLogged += _ => Dispatcher.UIThread.Post(() => DiagnosticLogText = _diagnosticService.GetFullLogText());
+        _logWatchdog.Wired = VaultLogService.StartMonitoring();
+        _logWatchdog.Start();
+        LoadVisualsFromIni();
+    }
+
+    /// <summary>
+    /// A picked executable or folder becomes the manual game location and the game path.
+    /// </summary>
+    private void GameLocationSelector_SetManual(string path)
+    {
+        var isExecutable = File.Exists(path);
+        GameLocationSelector_ManualPath = isExecutable ? Path.GetDirectoryName(path)! : path;
+        GameLocationSelector_ExecutablePath = isExecutable ? path : Path.Combine(path, GamePathDiscovery.GameExecutableName);
+        GamePath = GameLocationSelector_ManualPath;
+    }
+
+    private void GameLocationSelector_Update(GamePaths paths)
+    {
+        GameLocationSelector_ExecutablePath = paths.GameExecutable;
+        GameLocationSelector_DocumentsPath = paths.DocumentsPath;
+    }
+
+    private GamePaths GameLocationSelector_GetPaths() => new()
+    {
+        GameExecutable = string.IsNullOrEmpty(GameExecutableOverride) ? GameLocationSelector_ExecutablePath : GameExecutableOverride,
+        DocumentsPath = string.IsNullOrEmpty(GameDocumentsOverride) ? GameLocationSelector_DocumentsPath : GameDocumentsOverride
+    };
+
+    /// <summary>
+    /// Applies the selected location: the manual folder (else the executable's) becomes the game
+    /// path and the INI services follow the Documents folder.
+    /// </summary>
+    private void RefreshGameLocation()
+    {
+        var paths = GameLocationSelector_GetPaths();
+        var gameDir = !string.IsNullOrEmpty(GameLocationSelector_ManualPath)
+            ? GameLocationSelector_ManualPath
+            : Path.GetDirectoryName(paths.GameExecutable);
+        if (!string.IsNullOrEmpty(gameDir) && Directory.Exists(gameDir) && gameDir != GamePath)
+        {
+            GamePath = gameDir;
+        }
+        if (!string.IsNullOrEmpty(paths.DocumentsPath))
+        {
+            _documentsMonitor.SetGameDocumentsPath(paths.DocumentsPath);
+        }
+        StatusMessage = $"Game: {(string.IsNullOrEmpty(GamePath) ? "not found" : GamePath)}; INI folder: {paths.DocumentsPath}";
+    }
+
+    private void SuiteDetectionRefresh() => SuiteDetectionRefreshSync();
+
+    /// <summary>
+    /// Detects the install again, applies it and rescans the mods with the active archive key.
+    /// </summary>
+    private void SuiteDetectionRefreshSync()
+    {
+        GameLocationSelector_Update(_gamePathDiscovery.Discover());
+        RefreshGameLocation();
+        ReloadModList();
+    }
+
+    private void ReloadModList() => RefreshModsAsync().FireAndForget();
+
+    private void ExeLauncher_LaunchGame()
+    {
+        var exe = GameLocationSelector_GetPaths().GameExecutable;
+        if (string.IsNullOrEmpty(exe) && !string.IsNullOrEmpty(GamePath))
+        {
+            exe = Path.Combine(GamePath, GamePathDiscovery.GameExecutableName);
+        }
+        if (!File.Exists(exe))
+        {
+            StatusMessage = "Cannot launch: the game executable was not found.";
+            return;
+        }
+        Process.Start(new ProcessStartInfo(exe) { WorkingDirectory = Path.GetDirectoryName(exe), UseShellExecute = true });
+        StatusMessage = $"Launched {Path.GetFileName(exe)}.";
+        _diagnosticService.Log(StatusMessage);
+    }
+
+    private List<string> CurrentArchiveList()
+    {
+        _documentsMonitor.Reload();
+        return _documentsMonitor.GetResourceList(ArchiveKeyManager_ActiveKey);
+    }
+
+    private void WriteArchiveList(List<string> archives)
+    {
+        _documentsMonitor.Reload();
+        _documentsMonitor.SetResourceArchiveList(archives, ArchiveKeyManager_ActiveKey);
+        _documentsMonitor.SaveAll();
+    }
+
+    /// <summary>
+    /// After a toggle or move: enabled mods are numbered 1..n in their order (a newly enabled one
+    /// last), disabled ones leave the list, the INI's archive list is rewritten and Mods sorted.
+    /// </summary>
+    private void ApplyLoadOrder(ModItemViewModel changed)
+    {
+        if (changed.IsEnabled && changed.LoadOrder > Mods.Count)
+        {
+            changed.LoadOrder = Mods.Where(m => m.IsEnabled && m != changed).Select(m => m.LoadOrder).DefaultIfEmpty(0).Max() + 1;
+        }
+        var enabled = Mods.Where(m => m.IsEnabled).OrderBy(m => m.LoadOrder).ToList();
+        for (var i = 0; i < enabled.Count; i++) enabled[i].LoadOrder = i + 1;
+        foreach (var mod in Mods)
+        {
+            if (!mod.IsEnabled) mod.LoadOrder = 9999;
+            mod.Model.IsEnabled = mod.IsEnabled;
+            mod.Model.LoadOrder = mod.LoadOrder;
+        }
+
+        var existing = CurrentArchiveList();
+        var names = enabled.Select(m => m.FileName).ToList();
+        // Archives the INI lists that are not in the Data folder stay, ahead of the managed ones.
+        var kept = existing.Where(a => !Mods.Any(m => m.FileName.Equals(a, StringComparison.OrdinalIgnoreCase))).ToList();
+        WriteArchiveList(kept.Concat(names).ToList());
+
+        var sorted = Mods.OrderBy(m => m.LoadOrder).ThenBy(m => m.FileName, StringComparer.OrdinalIgnoreCase).ToList();
+        for (var i = 0; i < sorted.Count; i++)
+        {
+            var from = Mods.IndexOf(sorted[i]);
+            if (from != i) Mods.Move(from, i);
+        }
+        StatusMessage = $"Load order saved: {names.Count} archive(s) enabled.";
     }
 
     #endregion

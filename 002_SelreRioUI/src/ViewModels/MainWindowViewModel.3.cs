@@ -9,6 +9,7 @@ using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.Options;
 using SelreRio.Core.Models;
 using SelreRio.Core.Services;
+using SelreRio.Core.Settings;
 
 namespace SelreRio.UI.ViewModels;
 
@@ -28,18 +29,23 @@ public partial class MainWindowViewModel : ViewModelBase
         IModService modService,
         IUpdateService updateService,
         ISteamDetector steamDetector,
-        IOptions<ApplicationSettings> settingsOptions)
+        IOptions<ApplicationSettings> settingsOptions,
+        IServiceProvider services)
     {
+        InitializeServices(services);
         _modService = modService;
         _updateService = updateService;
         _steamDetector = steamDetector;
         _settings = settingsOptions.Value;
 
-        // Initialize paths from settings
+        // Initialize paths from settings; suppressed, so copying one path does not save the
+        // others before they are read.
+        _suppressRefresh = true;
         GamePath = _settings.GamePath;
         FolderPath = _settings.FolderPath;
         ArchivePath = _settings.ArchivePath;
         UseFolderPath = _settings.UseFolderPath;
+        _suppressRefresh = false;
 
         Mods = new ObservableCollection<ModItemViewModel>();
         CatalogMods = new ObservableCollection<ModCatalogItemViewModel>();
@@ -156,12 +162,6 @@ public partial class MainWindowViewModel : ViewModelBase
     }
 
     [ObservableProperty]
-    private string _errorMessage = string.Empty;
-
-    [ObservableProperty]
-    private bool _hasError = false;
-
-    [ObservableProperty]
     private bool _updateAvailable = false;
 
     [ObservableProperty]
@@ -171,12 +171,6 @@ public partial class MainWindowViewModel : ViewModelBase
 
     [ObservableProperty]
     private string _updateStatus = "Ready";
-
-    [ObservableProperty]
-    private int _downloadProgress = 0;
-
-    [ObservableProperty]
-    private bool _isUpdating = false;
 
     public ObservableCollection<ModConflictViewModel> ConflictGroups { get; } = new ObservableCollection<ModConflictViewModel>();
 
@@ -200,6 +194,11 @@ public partial class MainWindowViewModel : ViewModelBase
 
     [ObservableProperty]
     private string _modBrowserStatus = "Loading mods";
+
+    /// <summary>
+    /// The window's status bar shows StatusMessage, so browser news goes there too.
+    /// </summary>
+    partial void OnModBrowserStatusChanged(string value) => StatusMessage = value;
 
     [RelayCommand]
     private async Task CheckForUpdatesAsync()
@@ -447,6 +446,9 @@ public partial class MainWindowViewModel : ViewModelBase
         {
             FilteredCategories?.Add(category);
         }
+
+        UpdateCatalogModInstallStatus();
+        ApplyCatalogFilter();
     }
 
     /// <summary>
@@ -477,11 +479,18 @@ public partial class MainWindowViewModel : ViewModelBase
             catalogItem.IsInstalled = isInstalled;
             catalogItem.StatusText = isInstalled ? "Installed" : "Available";
         }
+
+        UpdateBrowserStatusTexts();
     }
 
     [RelayCommand]
     private void ToggleQuickboyMode(object? param)
     {
+        // The HUD control's Pip-Boy and Quick-Boy buttons pass "False" and "True".
+        if (param is string mode && bool.TryParse(mode, out var quickboy))
+        {
+            IsQuickboyMode = quickboy;
+        }
         if (param is ModCatalogItemViewModel item)
         {
             if (item.CatalogItem != null)
@@ -507,5 +516,110 @@ public partial class MainWindowViewModel : ViewModelBase
     partial void OnModBrowserCategoryChanged(string value)
     {
         ApplyCatalogFilter();
+    }
+
+    /// <summary>
+    /// "All" followed by the catalog's categories, rebuilt by PopulateCatalogMods.
+    /// </summary>
+    public ObservableCollection<string> FilteredCategories { get; } = new() { "All" };
+
+    /// <summary>
+    /// The one catalog filter: category (unless Show All Mods), search text over title,
+    /// description, author and tags, and with "Latest 2.3.5 only" versions from 2.3.5 up. The
+    /// selection is kept when it is still shown.
+    /// </summary>
+    private void ApplyCatalogFilter()
+    {
+        IEnumerable<ModCatalogItemViewModel> shown = CatalogMods;
+        if (!ShowAllMods && !string.IsNullOrEmpty(ModBrowserCategory) && ModBrowserCategory != "All")
+        {
+            shown = shown.Where(m => string.Equals(m.Category, ModBrowserCategory, StringComparison.OrdinalIgnoreCase));
+        }
+        if (!string.IsNullOrWhiteSpace(ModBrowserSearch))
+        {
+            var text = ModBrowserSearch.Trim();
+            shown = shown.Where(m => m.Title.Contains(text, StringComparison.OrdinalIgnoreCase)
+                || m.Description.Contains(text, StringComparison.OrdinalIgnoreCase)
+                || m.Author.Contains(text, StringComparison.OrdinalIgnoreCase)
+                || m.TagsDisplay.Contains(text, StringComparison.OrdinalIgnoreCase));
+        }
+        if (ShowLatestVersionOnly)
+        {
+            shown = shown.Where(m => Version.TryParse(m.Version, out var v) && v >= LatestVersionFloor);
+        }
+
+        var selected = SelectedMod;
+        FilteredModBrowserItems = new ObservableCollection<ModCatalogItemViewModel>(shown);
+        SelectedMod = selected != null && FilteredModBrowserItems.Contains(selected) ? selected : null;
+        UpdateBrowserStatusTexts();
+    }
+
+    /// <summary>
+    /// Persists the mod paths with the rest of the config.
+    /// </summary>
+    private void SaveSettings()
+    {
+        _settings.GamePath = GamePath;
+        _settings.FolderPath = FolderPath;
+        _settings.ArchivePath = ArchivePath;
+        _settings.UseFolderPath = UseFolderPath;
+        _configManager.Save();
+    }
+
+    private async Task RefreshModsAsync()
+    {
+        IsScanning = true;
+        try
+        {
+            await LoadModsAsync();
+        }
+        finally
+        {
+            IsScanning = false;
+        }
+    }
+
+    /// <summary>
+    /// Lists the Data folder's archives (those whose name contains SearchQuery), then marks the
+    /// catalog items they install.
+    /// </summary>
+    private async Task LoadModsAsync()
+    {
+        var mods = await _modService.GetModsAsync(GamePath);
+        Mods.Clear();
+        foreach (var mod in mods.Where(m => string.IsNullOrWhiteSpace(SearchQuery) || m.FileName.Contains(SearchQuery.Trim(), StringComparison.OrdinalIgnoreCase)))
+        {
+            Mods.Add(new ModItemViewModel(mod));
+        }
+        UpdateCatalogModInstallStatus();
+    }
+
+    /// <summary>
+    /// Rebuilds ConflictGroups from the archives of enabled mods and the Data folder's loose files.
+    /// </summary>
+    private void AnalyzeConflictGroups()
+    {
+        ConflictGroups.Clear();
+        if (!string.IsNullOrWhiteSpace(GamePath))
+        {
+            foreach (var conflict in _modScanner.DetectConflicts(Mods.Select(m => m.Model), Path.Combine(GamePath, "Data")))
+            {
+                ConflictGroups.Add(new ModConflictViewModel(conflict));
+            }
+        }
+        ConflictCount = ConflictGroups.Count;
+        HasConflicts = ConflictCount > 0;
+    }
+}
+
+internal static class TaskExtensions
+{
+    /// <summary>
+    /// Runs a task without awaiting it; a failure is written to the diagnostic log.
+    /// </summary>
+    public static void FireAndForget(this Task task)
+    {
+        task.ContinueWith(t => DiagnosticLogger.LogError("Background task failed.", t.Exception?.GetBaseException()),
+            TaskContinuationOptions.OnlyOnFaulted);
     }
 }

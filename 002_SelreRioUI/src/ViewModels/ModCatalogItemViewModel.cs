@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using Avalonia.Media;
 using CommunityToolkit.Mvvm.ComponentModel;
 using SelreRio.Core.Models;
 
@@ -36,6 +37,17 @@ public partial class ModCatalogItemViewModel : ViewModelBase
     /// Falls back to Category when there are no tags.
     /// </summary>
     public string TagsDisplay => Tags.Count > 0 ? string.Join(", ", Tags) : Category;
+
+    /// <summary>
+    /// The dot beside the mod in the list, one colour per catalog category.
+    /// </summary>
+    public Color CategoryColor => Category switch
+    {
+        "Base" => Color.Parse("#FFFFC107"),
+        "Optimal" => Color.Parse("#FF00FF66"),
+        "F76+" => Color.Parse("#FF0099FF"),
+        _ => Color.Parse("#FF9EABB8")
+    };
 
     [ObservableProperty]
     private bool _isInstalled;

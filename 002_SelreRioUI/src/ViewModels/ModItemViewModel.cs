@@ -1,6 +1,8 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using SelreRio.Core.Services;
 using System;
+using System.Collections.Generic;
+using System.Linq;
 
 namespace SelreRio.UI.ViewModels;
 
@@ -46,6 +48,11 @@ public partial class ModItemViewModel : ObservableObject
 
     [ObservableProperty]
     private string _spaceWarningMessage = string.Empty;
+
+    /// <summary>
+    /// The archive's entry paths in the form ConflictManager reports them ("textures/a.dds").
+    /// </summary>
+    public List<string> Paths => Model.Paths.Select(p => p.Replace("\\", "/").TrimStart('/').ToLowerInvariant()).ToList();
 
     /// <summary>
     /// Copies the model's values once; edits to these properties are not written back to Model.

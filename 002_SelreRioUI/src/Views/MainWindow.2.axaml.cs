@@ -8,11 +8,7 @@ using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 namespace SelreRio.UI.Views;
 public partial class MainWindow : Window {
-    private void InitializeComponent() {
-        AvaloniaXamlLoader.Load(this);
-    }
-
-    private class ContentBuilder {
+    private partial class ContentBuilder {
         public static object BuildRootGrid(IServiceProvider serviceProvider) {
             // Rows follow from the child count: five cards give three rows, with the last cell
             // empty.

@@ -3,16 +3,11 @@ using Avalonia.Markup.Xaml;
 
 namespace SelreRio.UI.Views.Controls
 {
-    public class PipboyHudPreviewControl : UserControl
+    public partial class PipboyHudPreviewControl : UserControl
     {
         public PipboyHudPreviewControl()
         {
             InitializeComponent();
-        }
-
-        private void InitializeComponent()
-        {
-            AvaloniaXamlLoader.Load(this);
         }
     }
 }
