@@ -18,6 +18,20 @@ public static class TestEnvironment
         Environment.SetEnvironmentVariable("HOME", home);
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(home, ".config"));
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(home, ".local", "share"));
+        Environment.SetEnvironmentVariable("PATH", StubsFolder + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+    }
+
+    /// <summary>
+    /// The repository's stubs/ folder, whose stand-ins (schtasks, xdg-open) the tests put first on PATH.
+    /// </summary>
+    public static string StubsFolder
+    {
+        get
+        {
+            var dir = new DirectoryInfo(AppContext.BaseDirectory);
+            while (dir != null && !Directory.Exists(Path.Combine(dir.FullName, "stubs"))) dir = dir.Parent;
+            return Path.Combine(dir!.FullName, "stubs");
+        }
     }
 
     public static int FreePort()

@@ -891,10 +891,12 @@ public partial class MainWindowViewModel : ViewModelBase
 
         var cfg = _configManager.CurrentConfig;
         // The backing fields are set so that loading the saved choices does not re-apply them.
+#pragma warning disable MVVMTK0034
         _enableAutostart = cfg.EnableAutostart;
         _useElevatedTaskSchedulerAutostart = cfg.UseElevatedTaskSchedulerAutostart;
         _startMinimizedToTray = cfg.StartMinimizedToTray;
         _minimizeToTrayOnClose = cfg.MinimizeToTrayOnClose;
+#pragma warning restore MVVMTK0034
         ArchiveKeyManager_ActiveKey = cfg.ActiveFallout76IniArchive2Key;
         CurrentSuiteMode = cfg.LastSelectedMode;
         GameExecutableOverride = cfg.CustomGameExePath;

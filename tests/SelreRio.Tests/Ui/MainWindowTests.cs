@@ -1,0 +1,52 @@
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.VisualTree;
+using Microsoft.Extensions.DependencyInjection;
+using SelreRio.Core.Services;
+using SelreRio.UI;
+using SelreRio.UI.Views;
+
+namespace SelreRio.Tests.Ui;
+
+public class MainWindowTests
+{
+    [AvaloniaFact]
+    public async Task MainWindow_OnRealViewModel_ShowsCatalogCategoriesAndSelectedMod()
+    {
+        using var ui = await UiHarness.StartAsync();
+        var window = new MainWindow { DataContext = ui.Vm };
+        window.Show();
+
+        var modList = window.GetVisualDescendants().OfType<ListBox>().Single();
+        Assert.Equal(3, modList.ItemCount);
+        Assert.Equal(new[] { "All", "Base", "F76+", "Optimal" }, ui.Vm.FilteredCategories);
+
+        modList.SelectedIndex = 1;
+        Assert.Same(ui.Vm.FilteredModBrowserItems[1], ui.Vm.SelectedMod);
+        window.UpdateLayout();
+        Assert.Contains(window.GetVisualDescendants().OfType<TextBlock>(), t => t.Text == "Optimal Stutter & FPS Booster" && t.FontSize == 18);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public void MainWindow_SizeAndPositionSavedOnClose_ComeBackNextOpen()
+    {
+        var config = App.Services!.GetRequiredService<ConfigManager>();
+        config.CurrentConfig.MinimizeToTrayOnClose = false;
+        var first = new MainWindow { DataContext = App.MainViewModel };
+        first.Show();
+        first.Width = 1000;
+        first.Height = 700;
+        first.Position = new Avalonia.PixelPoint(40, 30);
+        first.Close();
+
+        var reloaded = new ConfigManager(config.ConfigFilePath).CurrentConfig;
+        Assert.Equal((1000d, 700d, 40d, 30d), (reloaded.WindowWidth, reloaded.WindowHeight, reloaded.WindowPositionX!.Value, reloaded.WindowPositionY!.Value));
+
+        var second = new MainWindow { DataContext = App.MainViewModel };
+        second.Show();
+        Assert.Equal((1000d, 700d), (second.Width, second.Height));
+        Assert.Equal(new Avalonia.PixelPoint(40, 30), second.Position);
+        second.Close();
+    }
+}
