@@ -64,7 +64,7 @@ public class CoreServicesTests
     }
 
     [Fact]
-    public async Task ModService_ListsCorruptAndSpacedArchives_AndInstallsFolderArchivesOnce()
+    public async Task ModService_ListsCorruptAndSpacedArchives_AndInstallsFolderAndPickedFiles()
     {
         using var dir = new TempDir();
         File.WriteAllText(dir.File("Fallout76/Data/Broken Mod.ba2"), "not an archive at all, but long enough");
@@ -80,6 +80,9 @@ public class CoreServicesTests
 
         Assert.Equal(1, (await mods.InstallFromFolderAsync()).InstalledCount);
         Assert.Equal(0, (await mods.InstallFromFolderAsync()).InstalledCount);
+        File.WriteAllText(dir.File("Picked/patch.esp"), "plugin");
+        Assert.Equal(1, await mods.InstallAsync(new[] { "patch.esp", "missing.ba2" }, Path.Combine(dir.Path, "Picked")));
+        Assert.True(File.Exists(Path.Combine(dir.Path, "Fallout76", "Data", "patch.esp")));
 
         var list = await mods.GetModsAsync(Path.Combine(dir.Path, "Fallout76"));
         Assert.Equal(new[] { "new.ba2", "Broken Mod.ba2" }, list.Select(m => m.FileName));
