@@ -207,8 +207,9 @@ public class IniDocument
             {
                 sb.AppendLine($"[{section.Key}]");
 
-                // Write section-level comments/blank lines
-                foreach (var commentLine in section.Value.CommentsAndBlankLines)
+                // Write section-level comments. Blank lines are left out: the spacer written after
+                // each section is read back as one, so keeping them would add a line per save.
+                foreach (var commentLine in section.Value.CommentsAndBlankLines.Where(l => !string.IsNullOrWhiteSpace(l)))
                 {
                     sb.AppendLine(commentLine);
                 }

@@ -23,6 +23,9 @@ public class CoreJobsTests
         Assert.Contains("iPresentInterval=0", text);
         Assert.Contains("iPresentInterval=1", File.ReadAllText(path + ".bak"));
         Assert.Equal("0", IniDocument.Parse(path).GetValue("display", "IPRESENTINTERVAL"));
+
+        IniDocument.Parse(path).Save(path);
+        Assert.Equal(text, File.ReadAllText(path));
     }
 
     [Fact]
