@@ -4,7 +4,7 @@ namespace SelreRio.Core.Services;
 /// Watches the game's Documents folder (where the INI files live) and logs every file change
 /// there to the diagnostic log.
 /// </summary>
-public class VaultLogService
+public class VaultLogService : IDisposable
 {
     private readonly IniManager _iniManager;
     private FileSystemWatcher? _watcher;
@@ -30,13 +30,15 @@ public class VaultLogService
         _watcher.EnableRaisingEvents = true;
         return true;
     }
+
+    public void Dispose() => _watcher?.Dispose();
 }
 
 /// <summary>
 /// Forwards each new diagnostic log line while started; Wired tells that the game folder watch
 /// feeds it.
 /// </summary>
-public class LogWatchdog
+public class LogWatchdog : IDisposable
 {
     private bool _running;
 
@@ -58,4 +60,6 @@ public class LogWatchdog
     }
 
     private void Forward(string line) => LineLogged?.Invoke(line);
+
+    public void Dispose() => Stop();
 }

@@ -904,7 +904,7 @@ public partial class MainWindowViewModel : ViewModelBase
         GameLocationSelector_ManualPath = cfg.CustomGamePath;
         GameLocationSelector_Update(_gamePathDiscovery.Discover());
 
-        _logWatchdog.LineLogged += _ => Dispatcher.UIThread.Post(() => DiagnosticLogText = _diagnosticService.GetFullLogText());
+        _logWatchdog.LineLogged += _ => _uiDispatcher.Post(() => DiagnosticLogText = _diagnosticService.GetFullLogText());
         _logWatchdog.Wired = VaultLogService.StartMonitoring();
         _logWatchdog.Start();
         LoadVisualsFromIni();

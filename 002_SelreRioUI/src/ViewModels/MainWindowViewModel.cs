@@ -123,6 +123,12 @@ public partial class MainWindowViewModel : ViewModelBase
     {
     }
 
+    /// <summary>
+    /// The UI thread's dispatcher, taken when the view model is built there, so that background
+    /// threads post to it without reading Dispatcher.UIThread themselves.
+    /// </summary>
+    private readonly Dispatcher _uiDispatcher = Dispatcher.UIThread;
+
     // --- Window hooks, set by App and MainWindow ---
     public Action? ShowMainWindowAction { get; set; }
     public Action? ExitApplicationAction { get; set; }
@@ -136,7 +142,7 @@ public partial class MainWindowViewModel : ViewModelBase
     public void HandleException(Exception ex, string context)
     {
         DiagnosticLogger.LogError(context, ex);
-        Dispatcher.UIThread.Post(() =>
+        _uiDispatcher.Post(() =>
         {
             ErrorTitle = context;
             ErrorMessage = ex.Message;

@@ -47,7 +47,6 @@ public sealed class UiHarness : IDisposable
 
         Services = new ServiceCollection().AddSelreRioCoreServices()
             .AddSingleton(Config)
-            .AddSingleton<ITaskSchedulerManager>(_ => new TaskSchedulerManager())
             .AddSingleton<MainWindowViewModel>()
             .BuildServiceProvider();
         Vm = Services.GetRequiredService<MainWindowViewModel>();
