@@ -25,6 +25,11 @@ namespace SelreRio.Core.Services
             ".ba2", ".esm", ".esp", ".exe", ".dll", ".ini", ".txt"
         };
 
+        /// <summary>
+        /// The one key form that archive entries and loose files are compared in.
+        /// </summary>
+        public static string NormalizeEntryPath(string path) => path.Replace("\\", "/").TrimStart('/').ToLowerInvariant();
+
         public List<ModConflict> DetectConflicts(IEnumerable<ModItem> enabledMods, string dataDir)
         {
             var fileToMods = new Dictionary<string, List<string>>(StringComparer.OrdinalIgnoreCase);
@@ -54,7 +59,7 @@ namespace SelreRio.Core.Services
                 {
                     // For example, "\Textures\A.dds" becomes "textures/a.dds", so archive entries
                     // and loose files share one key form.
-                    var normalizedPath = entry.Replace("\\", "/").TrimStart('/').ToLowerInvariant();
+                    var normalizedPath = NormalizeEntryPath(entry);
                     if (string.IsNullOrWhiteSpace(normalizedPath)) continue;
 
                     if (!fileToMods.TryGetValue(normalizedPath, out var modsList))
@@ -84,10 +89,7 @@ namespace SelreRio.Core.Services
                         var ext = Path.GetExtension(looseFile);
                         if (ExcludedLooseExtensions.Contains(ext)) continue;
 
-                        var relativePath = Path.GetRelativePath(dataDir, looseFile)
-                                          .Replace("\\", "/")
-                                          .TrimStart('/')
-                                          .ToLowerInvariant();
+                        var relativePath = NormalizeEntryPath(Path.GetRelativePath(dataDir, looseFile));
 
                         // Loose files only join paths already claimed by an archive. One archive
                         // plus one matching loose file is enough for a conflict, but loose files

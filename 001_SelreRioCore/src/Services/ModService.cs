@@ -134,11 +134,10 @@ public class ModService : IModService
         }
         try
         {
-            var dataDir = Path.Combine(_settings.GamePath, "Data");
             var count = 0;
             foreach (var file in Directory.GetFiles(_settings.FolderPath, "*.ba2"))
             {
-                if (File.Exists(Path.Combine(dataDir, Path.GetFileName(file)))) continue;
+                if (File.Exists(Path.Combine(DataDir, Path.GetFileName(file)))) continue;
                 CopyIntoData(file);
                 count++;
             }
@@ -172,16 +171,17 @@ public class ModService : IModService
         return count;
     });
 
+    private string DataDir => Path.Combine(_settings.GamePath, "Data");
+
     private void CopyIntoData(string sourceFile)
     {
         if (string.IsNullOrWhiteSpace(_settings.GamePath))
         {
             throw new InvalidOperationException("No game path is set.");
         }
-        var dataDir = Path.Combine(_settings.GamePath, "Data");
-        Directory.CreateDirectory(dataDir);
+        Directory.CreateDirectory(DataDir);
         var fileName = Path.GetFileName(sourceFile);
-        File.Copy(sourceFile, SecurityGuard.EnsureSafePath(dataDir, fileName), true);
+        File.Copy(sourceFile, SecurityGuard.EnsureSafePath(DataDir, fileName), true);
 
         if (fileName.EndsWith(".ba2", StringComparison.OrdinalIgnoreCase))
         {

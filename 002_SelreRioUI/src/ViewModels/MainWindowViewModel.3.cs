@@ -602,7 +602,7 @@ public partial class MainWindowViewModel : ViewModelBase
         ConflictGroups.Clear();
         if (!string.IsNullOrWhiteSpace(GamePath))
         {
-            foreach (var conflict in _modScanner.DetectConflicts(Mods.Select(m => m.Model), Path.Combine(GamePath, "Data")))
+            foreach (var conflict in _modScanner.DetectConflicts(Mods.Select(m => m.Model), DataFolderPath))
             {
                 ConflictGroups.Add(new ModConflictViewModel(conflict));
             }

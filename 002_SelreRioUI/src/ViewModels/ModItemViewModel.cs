@@ -52,7 +52,7 @@ public partial class ModItemViewModel : ObservableObject
     /// <summary>
     /// The archive's entry paths in the form ConflictManager reports them ("textures/a.dds").
     /// </summary>
-    public List<string> Paths => Model.Paths.Select(p => p.Replace("\\", "/").TrimStart('/').ToLowerInvariant()).ToList();
+    public List<string> Paths => Model.Paths.Select(ConflictManager.NormalizeEntryPath).ToList();
 
     /// <summary>
     /// Copies the model's values once; edits to these properties are not written back to Model.
