@@ -1,8 +1,8 @@
 // Stand-in for a Nostr relay, for running and testing NostrRelayBridgeService on this machine.
 // It speaks the part of the relay protocol the bridge uses: ["REQ", id, filter] subscribes (kinds
 // and limit are honoured) and gets the stored events then ["EOSE", id]; ["EVENT", event] is
-// stored, answered with ["OK", id, true, ""] and sent to every matching subscription;
-// ["CLOSE", id] ends a subscription. Events are kept in memory only.
+// stored, answered with ["OK", id, true, ""] and sent to every matching subscription. Events are
+// kept in memory only.
 using System.Net;
 using System.Net.WebSockets;
 using System.Text;
@@ -98,10 +98,6 @@ public sealed class RelayServer : IDisposable
                 List<(WebSocket Socket, string Id, JsonNode Filter)> targets;
                 lock (_subscriptions) targets = _subscriptions.Where(s => Matches(s.Filter, evt)).ToList();
                 foreach (var target in targets) await SendAsync(target.Socket, new JsonArray("EVENT", target.Id, evt.DeepClone()));
-                break;
-            case "CLOSE":
-                var closed = frame[1]!.GetValue<string>();
-                lock (_subscriptions) _subscriptions.RemoveAll(s => s.Socket == socket && s.Id == closed);
                 break;
         }
     }

@@ -18,7 +18,7 @@ public class IniSection
 
     /// <summary>
     /// Raw lines starting with comments (; or #) or blank space that occur inside this section.
-    /// Preserved so they are written back during saves.
+    /// The comments are written back during saves; the blank lines are not.
     /// </summary>
     public List<string> CommentsAndBlankLines { get; set; } = new();
 

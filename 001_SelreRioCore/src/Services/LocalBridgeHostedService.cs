@@ -7,29 +7,12 @@ namespace SelreRio.Core.Services;
 /// </summary>
 public class LocalBridgeHostedService : IHostedService
 {
-    private readonly SelreRioModServer _server;
-
-    public LocalBridgeHostedService() : this(new SelreRioModServer())
-    {
-    }
-
-    public LocalBridgeHostedService(SelreRioModServer server)
-    {
-        _server = server;
-    }
+    private readonly SelreRioModServer _server = new();
 
     public Task StartAsync(CancellationToken cancellationToken)
     {
-        try
-        {
-            _server.Start();
-            DiagnosticLogger.Log($"Local mod hub listening on {_server.BaseUrl}.", "INFO");
-        }
-        catch (Exception ex)
-        {
-            // Another instance may already serve the port; the app then reads that hub.
-            DiagnosticLogger.Log($"Local mod hub could not start on {_server.BaseUrl}: {ex.Message}", "WARN");
-        }
+        _server.Start();
+        DiagnosticLogger.Log($"Local mod hub listening on {_server.BaseUrl}.", "INFO");
         return Task.CompletedTask;
     }
 

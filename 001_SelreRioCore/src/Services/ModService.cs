@@ -23,7 +23,7 @@ public interface IModService
 
 /// <summary>
 /// Reads the local mod hub's catalog and the game's Data folder, and installs archives into it,
-/// registering each .ba2 in the archive list of Fallout76Custom.ini.
+/// registering each .ba2 in the active archive list of Fallout76Custom.ini.
 /// </summary>
 public class ModService : IModService
 {
@@ -51,7 +51,8 @@ public class ModService : IModService
     }
 
     /// <summary>
-    /// Every .ba2 of the Data folder; enabled and ordered as the INI's primary archive list has it.
+    /// Every .ba2 of the Data folder; enabled and ordered as the INI's archive list under the active
+    /// key has it, the enabled ones numbered 1..n (listed archives missing from Data take no number).
     /// </summary>
     public Task<List<ModItem>> GetModsAsync(string gamePath) => Task.Run(() =>
     {
@@ -60,8 +61,11 @@ public class ModService : IModService
         if (string.IsNullOrWhiteSpace(gamePath) || !Directory.Exists(dataDir)) return mods;
 
         _iniManager.Reload();
-        var loadOrder = _iniManager.GetResourceList(_iniManager.DetectPrimaryArchiveKey());
-        foreach (var file in Directory.GetFiles(dataDir, "*.ba2").OrderBy(f => f, StringComparer.OrdinalIgnoreCase))
+        var files = Directory.GetFiles(dataDir, "*.ba2").OrderBy(f => f, StringComparer.OrdinalIgnoreCase).ToList();
+        var loadOrder = _iniManager.GetResourceList(ActiveArchiveKey)
+            .Where(a => files.Any(f => Path.GetFileName(f).Equals(a, StringComparison.OrdinalIgnoreCase)))
+            .Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+        foreach (var file in files)
         {
             var fileName = Path.GetFileName(file);
             var index = loadOrder.FindIndex(a => a.Equals(fileName, StringComparison.OrdinalIgnoreCase));
@@ -173,6 +177,11 @@ public class ModService : IModService
 
     private string DataDir => Path.Combine(_settings.GamePath, "Data");
 
+    /// <summary>
+    /// The archive list the load order is kept in, as ChangeArchiveKey sets it.
+    /// </summary>
+    private string ActiveArchiveKey => _configManager.CurrentConfig.ActiveFallout76IniArchive2Key;
+
     private void CopyIntoData(string sourceFile)
     {
         if (string.IsNullOrWhiteSpace(_settings.GamePath))
@@ -186,7 +195,7 @@ public class ModService : IModService
         if (fileName.EndsWith(".ba2", StringComparison.OrdinalIgnoreCase))
         {
             _iniManager.Reload();
-            _iniManager.RegisterArchiveMod(fileName, _iniManager.DetectPrimaryArchiveKey());
+            _iniManager.RegisterArchiveMod(fileName, ActiveArchiveKey);
             _iniManager.SaveAll();
         }
     }

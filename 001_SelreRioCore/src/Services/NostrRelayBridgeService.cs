@@ -32,7 +32,7 @@ namespace SelreRio.Core.Services
         private readonly string _relayUrl;
         private const string ChannelTagPrefix = "f76-";
 
-        public NostrRelayBridgeService(SelreRio.Core.Crypto.NostrIdentity identity, string relayUrl = "ws://203.0.113.41")
+        public NostrRelayBridgeService(SelreRio.Core.Crypto.NostrIdentity identity, string relayUrl)
         {
             _identity = identity;
             _relayUrl = relayUrl;

@@ -12,7 +12,7 @@ public static class ServiceCollectionExtensions
     /// </summary>
     public static IServiceCollection AddSelreRioCoreServices(this IServiceCollection services)
     {
-        services.AddSingleton<ConfigManager>(_ => new ConfigManager());
+        services.AddSingleton<ConfigManager>();
         services.AddSingleton<IOptions<ApplicationSettings>>(sp => Options.Create(sp.GetRequiredService<ConfigManager>().CurrentConfig.Settings));
         services.AddSingleton<HttpClient>(_ => new HttpClient { Timeout = TimeSpan.FromSeconds(30) });
         services.AddSingleton<IniManager>(sp =>
@@ -24,19 +24,18 @@ public static class ServiceCollectionExtensions
             return new IniManager(paths.CustomIniPath, paths.PrefsIniPath);
         });
 
-        services.AddSingleton<AutoUpdaterService>(sp => new AutoUpdaterService(sp.GetRequiredService<HttpClient>()));
+        services.AddSingleton<AutoUpdaterService>();
         services.AddSingleton<IUpdateService, UpdateService>();
         services.AddSingleton<IModService, ModService>();
         services.AddSingleton<GamePathDiscovery>();
         services.AddSingleton<ISteamDetector>(sp => sp.GetRequiredService<GamePathDiscovery>());
-        services.AddSingleton<ITaskSchedulerManager>(_ => new TaskSchedulerManager());
-        services.AddSingleton<AutostartManager>(_ => new AutostartManager());
+        services.AddSingleton<ITaskSchedulerManager, TaskSchedulerManager>();
+        services.AddSingleton<AutostartManager>();
         services.AddSingleton<IHttpClientService, HttpClientService>();
         services.AddSingleton<IPatchNotesService, PatchNotesService>();
 
         services.AddSingleton<OptimizationService>();
-        services.AddSingleton<GameMonitorService>(sp => new GameMonitorService(
-            sp.GetRequiredService<OptimizationService>(), sp.GetRequiredService<ConfigManager>()));
+        services.AddSingleton<GameMonitorService>();
         services.AddSingleton<IniLivePreviewService>();
         services.AddSingleton<ConflictManager>();
         services.AddSingleton<ProfileManager>(sp => new ProfileManager(

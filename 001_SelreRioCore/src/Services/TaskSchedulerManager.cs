@@ -7,13 +7,6 @@ namespace SelreRio.Core.Services;
 /// </summary>
 public class TaskSchedulerManager : ITaskSchedulerManager
 {
-    private readonly string _schtasksCommand;
-
-    public TaskSchedulerManager(string schtasksCommand = "schtasks")
-    {
-        _schtasksCommand = schtasksCommand;
-    }
-
     public bool IsTaskScheduled() => RunSchtasks("/Query", "/TN", AutostartManager.AppName);
 
     public bool CreateElevatedTask(string? exePath = null) => RunSchtasks("/Create", "/TN", AutostartManager.AppName,
@@ -27,7 +20,7 @@ public class TaskSchedulerManager : ITaskSchedulerManager
     {
         try
         {
-            var startInfo = new ProcessStartInfo(_schtasksCommand)
+            var startInfo = new ProcessStartInfo("schtasks")
             {
                 UseShellExecute = false,
                 RedirectStandardOutput = true,

@@ -57,8 +57,10 @@ public class UpdateService : IUpdateService
         var folder = Directory.CreateTempSubdirectory("selrerio-update-").FullName;
         var package = Path.Combine(folder, $"SelreRio-{release.Version}.zip");
 
-        await _updater.DownloadUpdateAsync(release.DownloadUrl, package,
-            new Progress<double>(percent => progress.Report(percent * 0.39)), release.Sha256);
+        // Off the caller's thread, and always resumed through the caller's context, so the
+        // caller's progress gets every report before the download's result or failure.
+        await Task.Run(() => _updater.DownloadUpdateAsync(release.DownloadUrl, package, new ScaledProgress(progress, 0.39), release.Sha256))
+            .ConfigureAwait(ConfigureAwaitOptions.ContinueOnCapturedContext | ConfigureAwaitOptions.ForceYielding);
         progress.Report(40);
 
         var script = WriteUpdateScript(folder, package);
@@ -70,6 +72,14 @@ public class UpdateService : IUpdateService
         startInfo.UseShellExecute = false;
         Process.Start(startInfo);
         progress.Report(100);
+    }
+
+    /// <summary>
+    /// Passes each report on to the caller's progress at once, scaled.
+    /// </summary>
+    private sealed class ScaledProgress(IProgress<double> target, double factor) : IProgress<double>
+    {
+        public void Report(double value) => target.Report(value * factor);
     }
 
     /// <summary>

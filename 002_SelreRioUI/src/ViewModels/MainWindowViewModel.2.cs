@@ -299,6 +299,7 @@ public partial class MainWindowViewModel : ViewModelBase
         // paths. The config stores empty strings, not null.
         GameExecutableOverride = "";
         GameDocumentsOverride = "";
+        GameLocationSelector_ManualPath = "";
 
         var foundPaths = _gamePathDiscovery.Discover();
         GameLocationSelector_Update(foundPaths);
@@ -309,6 +310,10 @@ public partial class MainWindowViewModel : ViewModelBase
         cfg.CustomGamePath = "";
         cfg.CustomDocumentsPath = "";
         _configManager.Save(cfg);
+
+        // The game path, the INI services and the mod list follow the detected install.
+        RefreshGameLocation();
+        ReloadModList();
     }
 
     [RelayCommand]
@@ -904,7 +909,6 @@ public partial class MainWindowViewModel : ViewModelBase
         GameLocationSelector_ManualPath = cfg.CustomGamePath;
         GameLocationSelector_Update(_gamePathDiscovery.Discover());
 
-        _logWatchdog.LineLogged += _ => _uiDispatcher.Post(() => DiagnosticLogText = _diagnosticService.GetFullLogText());
         _logWatchdog.Wired = VaultLogService.StartMonitoring();
         _logWatchdog.Start();
         LoadVisualsFromIni();

@@ -20,8 +20,8 @@ public partial class MainWindowViewModel : ViewModelBase
     private readonly ISteamDetector _steamDetector;
     private readonly ApplicationSettings _settings;
     /// <summary>
-    /// While true, the path change handlers neither save settings nor start a rescan;
-    /// RefreshModBrowserAsync sets it while copying settings back into the path properties.
+    /// While true, the path change handlers neither save settings nor start a rescan; the
+    /// constructor and RefreshModBrowserAsync set it while copying settings into the path properties.
     /// </summary>
     private bool _suppressRefresh = false;
 

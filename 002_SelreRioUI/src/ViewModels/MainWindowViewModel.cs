@@ -493,8 +493,7 @@ public class TabEqualityConverter : IValueConverter, IMultiValueConverter
     public static readonly TabEqualityConverter Instance = new();
 
     public object? Convert(object? value, Type targetType, object? parameter, CultureInfo culture) =>
-        value is MainWindowViewModel.UITab tab
-        && (Equals(tab, parameter) || int.TryParse(parameter?.ToString(), out var index) && tab.Index == index);
+        value is MainWindowViewModel.UITab tab && int.TryParse(parameter?.ToString(), out var index) && tab.Index == index;
 
     public object? ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture) => BindingOperations.DoNothing;
 

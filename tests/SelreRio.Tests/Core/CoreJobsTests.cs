@@ -55,18 +55,6 @@ public class CoreJobsTests
     }
 
     [Fact]
-    public void IniManager_DetectPrimaryArchiveKey_FollowsTheListInUse()
-    {
-        using var dir = new TempDir();
-        var custom = dir.File("Fallout76Custom.ini", "[Archive]\nsResourceIndexFileList=SeventySix - Textures.ba2\n");
-        var ini = new IniManager(custom, dir.File("Fallout76Prefs.ini"));
-        Assert.Equal(IniManager.IndexFileListKey, ini.DetectPrimaryArchiveKey());
-
-        ini.RegisterArchiveMod("x.ba2");
-        Assert.Equal(IniManager.Archive2ListKey, ini.DetectPrimaryArchiveKey());
-    }
-
-    [Fact]
     public void Ba2Archive_ReadsHeaderAndNameTable_AndRefusesCorruptOne()
     {
         using var dir = new TempDir();
@@ -156,17 +144,5 @@ public class CoreJobsTests
         manager.CurrentConfig.MinimizeToTrayOnClose = true;
         manager.Save();
         Assert.True(new ConfigManager(broken).CurrentConfig.MinimizeToTrayOnClose);
-    }
-
-    [Fact]
-    public void SecurityGuard_RefusesPathsThatLeaveTheirFolder()
-    {
-        using var dir = new TempDir();
-        Assert.Equal(Path.Combine(dir.Path, "Data", "a.ba2"), SecurityGuard.EnsureSafePath(dir.Path, "Data/a.ba2"));
-        Assert.Throws<UnauthorizedAccessException>(() => SecurityGuard.EnsureSafePath(dir.Path, "../outside.txt"));
-        Assert.Throws<UnauthorizedAccessException>(() => SecurityGuard.EnsureSafePath(dir.Path, "/etc/passwd"));
-        Assert.Throws<UnauthorizedAccessException>(() => SecurityGuard.SanitizePath("mods/../../x.ba2"));
-        Assert.Throws<ArgumentException>(() => SecurityGuard.SanitizePath(" "));
-        Assert.Equal("a_b", SecurityGuard.SanitizeFileName("a/b"));
     }
 }

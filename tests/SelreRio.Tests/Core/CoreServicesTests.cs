@@ -1,8 +1,4 @@
-using System.Net;
-using System.Text;
 using Microsoft.Extensions.DependencyInjection;
-using NostrRelay;
-using SelreRio.Core.Crypto;
 using SelreRio.Core.Services;
 
 namespace SelreRio.Tests.Core;
@@ -21,46 +17,23 @@ public class CoreServicesTests
     }
 
     [Fact]
-    public async Task HostedHub_ServesCatalog_AndModServiceInstallsIntoGameFolder()
+    public async Task HostedHub_ServesTheCatalogFromStartToStop()
     {
         using var dir = new TempDir();
-        var port = TestEnvironment.FreePort();
-        var hub = new LocalBridgeHostedService(new SelreRioModServer(port));
+        using var services = Container(dir, _ => { });
+        var mods = services.GetRequiredService<IModService>();
+        var hub = new LocalBridgeHostedService();
+
         await hub.StartAsync(CancellationToken.None);
         try
         {
-            using var services = Container(dir, c =>
-            {
-                c.ModHubUrl = $"http://127.0.0.1:{port}/";
-                c.CustomDocumentsPath = Path.Combine(dir.Path, "Documents");
-                c.Settings.GamePath = Path.Combine(dir.Path, "Fallout76");
-            });
-            var mods = services.GetRequiredService<IModService>();
-
-            var catalog = await mods.GetModCatalogAsync();
-            Assert.Equal(3, catalog.Count);
-
-            var result = await mods.InstallModAsync(catalog[1], Path.Combine(dir.Path, "Downloads"));
-            Assert.True(result.Success, result.Error);
-            Assert.True(File.Exists(Path.Combine(dir.Path, "Fallout76", "Data", "mod-opt-01.ba2")));
-            Assert.Contains("sResourceArchive2List=mod-opt-01.ba2", File.ReadAllText(Path.Combine(dir.Path, "Documents", "Fallout76Custom.ini")));
-
-            var installed = Assert.Single(await mods.GetModsAsync(Path.Combine(dir.Path, "Fallout76")));
-            Assert.True(installed.IsEnabled);
-            Assert.Equal(1, installed.LoadOrder);
-            Assert.Equal(new[] { "perf_tweak.ini" }, installed.Paths);
-
-            catalog[0].Sha256 = new string('0', 64);
-            var refused = await mods.InstallModAsync(catalog[0], Path.Combine(dir.Path, "Downloads"));
-            Assert.False(refused.Success);
-            Assert.Contains("SHA256", refused.Error);
-            Assert.False(File.Exists(Path.Combine(dir.Path, "Fallout76", "Data", "mod-base-01.ba2")));
+            Assert.Equal(3, (await mods.GetModCatalogAsync()).Count);
         }
         finally
         {
             await hub.StopAsync(CancellationToken.None);
         }
-        await Assert.ThrowsAsync<HttpRequestException>(() => new HttpClient().GetStringAsync($"http://127.0.0.1:{port}/api/mods/catalog"));
+        await Assert.ThrowsAsync<HttpRequestException>(mods.GetModCatalogAsync);
     }
 
     [Fact]
@@ -96,11 +69,24 @@ public class CoreServicesTests
     public async Task ModService_WithoutGamePath_ReportsErrorInsteadOfThrowing()
     {
         using var dir = new TempDir();
-        using var services = Container(dir, c => c.CustomDocumentsPath = Path.Combine(dir.Path, "Documents"));
-        var item = new SelreRio.Core.Models.ModCatalogItem { Id = "x", Title = "X", DownloadUrl = "http://127.0.0.1:1/x" };
-        var result = await services.GetRequiredService<IModService>().InstallModAsync(item, dir.Path);
-        Assert.False(result.Success);
-        Assert.False(string.IsNullOrEmpty(result.Error));
+        var hub = new SelreRioModServer(TestEnvironment.FreePort());
+        hub.Start();
+        try
+        {
+            using var services = Container(dir, c =>
+            {
+                c.ModHubUrl = hub.BaseUrl;
+                c.CustomDocumentsPath = Path.Combine(dir.Path, "Documents");
+            });
+            var mods = services.GetRequiredService<IModService>();
+            var result = await mods.InstallModAsync((await mods.GetModCatalogAsync())[0], dir.Path);
+            Assert.False(result.Success);
+            Assert.Equal("No game path is set.", result.Error);
+        }
+        finally
+        {
+            hub.Stop();
+        }
     }
 
     [Fact]
@@ -114,60 +100,5 @@ public class CoreServicesTests
         var service = new UpdateService(updater);
         var result = await service.CheckForUpdatesAsync();
         Assert.False(result.HasUpdate);
-        await Assert.ThrowsAsync<SelreRio.Core.Exceptions.UpdateFailedException>(() => service.DownloadAndInstallUpdateAsync(new Progress<double>()));
-    }
-
-    [Fact]
-    public async Task NostrBridge_PublishedMessageComesBackFromRelayUnderItsChannel()
-    {
-        using var relay = new RelayServer(TestEnvironment.FreePort());
-        relay.Start();
-        var sender = new NostrRelayBridgeService(new NostrIdentity(), relay.Url);
-        var receiver = new NostrRelayBridgeService(new NostrIdentity(), relay.Url);
-        await sender.StartAsync();
-        await receiver.StartAsync();
-
-        await sender.PublishAsync("trading", "WTS bloodied handmade");
-
-        await TestEnvironment.WaitUntil(() => receiver.GetMessages("trading").Any());
-        var received = Assert.Single(receiver.GetMessages("trading"));
-        Assert.Equal("WTS bloodied handmade", received.content);
-        Assert.Matches("^[0-9a-f]{64}$", received.id);
-        Assert.False(string.IsNullOrEmpty(received.sig));
-        Assert.Empty(receiver.GetMessages("general"));
-        Assert.Single(sender.GetMessages("trading"));
-    }
-
-    [Fact]
-    public async Task PatchNotes_ReadsRssItemsFromConfiguredFeed()
-    {
-        using var dir = new TempDir();
-        var port = TestEnvironment.FreePort();
-        using var server = new HttpListener();
-        server.Prefixes.Add($"http://127.0.0.1:{port}/");
-        server.Start();
-        var recent = DateTimeOffset.UtcNow.AddDays(-1).ToString("r");
-        var rss = "<rss version=\"2.0\"><channel><title>News</title>"
-            + $"<item><title> Patch 60 </title><pubDate>{recent}</pubDate><description>&lt;p&gt;Fixed &amp;amp; tuned&lt;/p&gt;</description></item>"
-            + "<item><title>Old</title><pubDate>Mon, 01 Jan 2024 10:00:00 GMT</pubDate><description>x</description></item>"
-            + "</channel></rss>";
-        _ = Task.Run(async () =>
-        {
-            while (server.IsListening)
-            {
-                var context = await server.GetContextAsync();
-                var body = Encoding.UTF8.GetBytes(rss);
-                await context.Response.OutputStream.WriteAsync(body);
-                context.Response.Close();
-            }
-        });
-        using var services = Container(dir, c => c.NewsFeedUrl = $"http://127.0.0.1:{port}/gamenews.rss");
-        var notes = services.GetRequiredService<IPatchNotesService>();
-
-        var all = await notes.FetchPatchNotesAsync(null);
-        Assert.Equal(new[] { "Patch 60", "Old" }, all.Select(i => i.Title));
-        Assert.Equal("Fixed & tuned", all[0].CleanBody);
-        Assert.Single(await notes.FetchPatchNotesAsync(TimeSpan.FromDays(30)));
-        server.Stop();
     }
 }

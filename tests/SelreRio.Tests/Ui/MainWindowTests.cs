@@ -29,24 +29,15 @@ public class MainWindowTests
     }
 
     [AvaloniaFact]
-    public void MainWindow_SizeAndPositionSavedOnClose_ComeBackNextOpen()
+    public void MainWindow_OpensAtTheSavedSizeAndPosition()
     {
-        var config = App.Services!.GetRequiredService<ConfigManager>();
-        config.CurrentConfig.MinimizeToTrayOnClose = false;
-        var first = new MainWindow { DataContext = App.MainViewModel };
-        first.Show();
-        first.Width = 1000;
-        first.Height = 700;
-        first.Position = new Avalonia.PixelPoint(40, 30);
-        first.Close();
+        var config = App.Services!.GetRequiredService<ConfigManager>().CurrentConfig;
+        (config.WindowWidth, config.WindowHeight, config.WindowPositionX, config.WindowPositionY) = (1000, 700, 40, 30);
 
-        var reloaded = new ConfigManager(config.ConfigFilePath).CurrentConfig;
-        Assert.Equal((1000d, 700d, 40d, 30d), (reloaded.WindowWidth, reloaded.WindowHeight, reloaded.WindowPositionX!.Value, reloaded.WindowPositionY!.Value));
-
-        var second = new MainWindow { DataContext = App.MainViewModel };
-        second.Show();
-        Assert.Equal((1000d, 700d), (second.Width, second.Height));
-        Assert.Equal(new Avalonia.PixelPoint(40, 30), second.Position);
-        second.Close();
+        var window = new MainWindow { DataContext = App.MainViewModel };
+        window.Show();
+        Assert.Equal((1000d, 700d), (window.Width, window.Height));
+        Assert.Equal(new Avalonia.PixelPoint(40, 30), window.Position);
+        window.CloseForReal();
     }
 }

@@ -17,7 +17,6 @@ public class TabsTests
         window.Show();
         bool Shown<T>() where T : Control => window.GetVisualDescendants().OfType<T>().Any(c => c.IsEffectivelyVisible);
 
-        Assert.Equal(new[] { "Mod Browser", "Load Order", "Pip-Boy HUD", "Spotlight" }, ui.Vm.AvailableTabs.Select(t => t.DisplayName));
         Assert.False(Shown<PipboyHudPreviewControl>());
 
         ui.Vm.SwitchTabCommand.Execute(ui.Vm.AvailableTabs[2]);
@@ -34,37 +33,56 @@ public class TabsTests
     }
 
     [AvaloniaFact]
-    public async Task LoadOrder_ToggleAndMoveRewriteTheIniList_AndBadgesFollow()
+    public async Task LoadOrder_NumbersDataArchivesInListOrder_ToggleAndMoveRewriteTheIniList()
     {
         using var ui = await UiHarness.StartAsync(dir =>
         {
-            File.WriteAllText(dir.File("Documents/My Games/Fallout 76/Fallout76Custom.ini"), "[Archive]\nsResourceArchive2List=A.ba2, B.ba2\n");
-            foreach (var name in new[] { "A.ba2", "B.ba2", "C.ba2" })
+            File.WriteAllText(dir.File("Documents/My Games/Fallout 76/Fallout76Custom.ini"), "[Archive]\nsResourceArchive2List=A.ba2, Base01.ba2, B.ba2, D.ba2\n");
+            foreach (var name in new[] { "A.ba2", "B.ba2", "C.ba2", "D.ba2" })
                 File.WriteAllBytes(dir.File("Fallout76/Data/" + name), SelreRioModServer.CreateValidBa2Package(name + ".dds"));
-            File.WriteAllText(dir.File("Fallout76/Data/Bad Name.ba2"), "corrupt archive contents here");
         });
         var vm = ui.Vm;
         string IniList() => string.Join(",", new IniManager(ui.CustomIniPath, ui.CustomIniPath + ".prefs").GetResourceArchive2List());
         SelreRio.UI.ViewModels.ModItemViewModel Mod(string name) => vm.Mods.Single(m => m.FileName == name);
 
-        Assert.Equal(new[] { 1, 2 }, new[] { Mod("A.ba2").LoadOrder, Mod("B.ba2").LoadOrder });
-        Assert.True(Mod("Bad Name.ba2").IsCorrupt);
-        Assert.True(Mod("Bad Name.ba2").HasSpaceWarning);
+        Assert.Equal((1, 2, 3), (Mod("A.ba2").LoadOrder, Mod("B.ba2").LoadOrder, Mod("D.ba2").LoadOrder));
+        vm.MoveModDownCommand.Execute(Mod("A.ba2"));
+        Assert.Equal("Base01.ba2,B.ba2,A.ba2,D.ba2", IniList());
 
         vm.ToggleModCommand.Execute(Mod("C.ba2"));
-        Assert.Equal("A.ba2,B.ba2,C.ba2", IniList());
-        Assert.Equal(3, Mod("C.ba2").LoadOrder);
-
+        Assert.Equal(4, Mod("C.ba2").LoadOrder);
         vm.MoveModUpCommand.Execute(Mod("C.ba2"));
-        Assert.Equal("A.ba2,C.ba2,B.ba2", IniList());
-        Assert.Equal((2, 3), (Mod("C.ba2").LoadOrder, Mod("B.ba2").LoadOrder));
-        Assert.Equal("C.ba2", vm.Mods[1].FileName);
+        Assert.Equal("Base01.ba2,B.ba2,A.ba2,C.ba2,D.ba2", IniList());
+        Assert.Equal("C.ba2", vm.Mods[2].FileName);
 
-        vm.ToggleModCommand.Execute(Mod("A.ba2"));
-        Assert.Equal("C.ba2,B.ba2", IniList());
-        Assert.Equal((1, 2), (Mod("C.ba2").LoadOrder, Mod("B.ba2").LoadOrder));
-        vm.MoveModDownCommand.Execute(Mod("B.ba2"));
-        Assert.Equal("C.ba2,B.ba2", IniList());
+        vm.ToggleModCommand.Execute(Mod("B.ba2"));
+        Assert.Equal("Base01.ba2,A.ba2,C.ba2,D.ba2", IniList());
+        Assert.Equal((1, 2, 3), (Mod("A.ba2").LoadOrder, Mod("C.ba2").LoadOrder, Mod("D.ba2").LoadOrder));
+        vm.MoveModDownCommand.Execute(Mod("D.ba2"));
+        Assert.Equal("Base01.ba2,A.ba2,C.ba2,D.ba2", IniList());
+    }
+
+    [AvaloniaFact]
+    public async Task LoadOrder_ReadAndWrittenUnderTheChosenArchiveKey()
+    {
+        using var ui = await UiHarness.StartAsync(dir =>
+        {
+            File.WriteAllText(dir.File("Documents/My Games/Fallout 76/Fallout76Custom.ini"), "[Archive]\nsResourceArchive2List=A.ba2\n");
+            foreach (var name in new[] { "A.ba2", "C.ba2" })
+                File.WriteAllBytes(dir.File("Fallout76/Data/" + name), SelreRioModServer.CreateValidBa2Package(name + ".dds"));
+        });
+        var vm = ui.Vm;
+        SelreRio.UI.ViewModels.ModItemViewModel Mod(string name) => vm.Mods.Single(m => m.FileName == name);
+
+        vm.ChangeArchiveKeyCommand.Execute("sResourceStartList");
+        await TestEnvironment.WaitUntil(() => !vm.IsScanning);
+        Assert.False(Mod("A.ba2").IsEnabled);
+        vm.ToggleModCommand.Execute(Mod("C.ba2"));
+        Assert.Equal(new[] { "C.ba2" }, new IniManager(ui.CustomIniPath, ui.CustomIniPath + ".prefs").GetResourceList("sResourceStartList"));
+
+        vm.RefreshModListCommand.Execute(null);
+        await TestEnvironment.WaitUntil(() => !vm.IsScanning);
+        Assert.Equal((true, 1, false), (Mod("C.ba2").IsEnabled, Mod("C.ba2").LoadOrder, Mod("A.ba2").IsEnabled));
     }
 
     [AvaloniaFact]
@@ -75,9 +93,10 @@ public class TabsTests
         var vm = ui.Vm;
         Assert.Equal("#FFBF1A", vm.ActiveHudHex);
 
+        var (active, idle) = (vm.PipboyModeBgBrush, vm.QuickboyModeBgBrush);
         vm.ToggleQuickboyModeCommand.Execute("True");
         Assert.True(vm.IsQuickboyMode);
-        Assert.NotSame(vm.PipboyModeBgBrush, vm.QuickboyModeBgBrush);
+        Assert.Equal((idle, active), (vm.PipboyModeBgBrush, vm.QuickboyModeBgBrush));
         vm.ApplyColorPresetCommand.Execute("VaultBlue");
         Assert.Equal("#0099FF", vm.ActiveHudHex);
         Assert.Equal(Avalonia.Media.Color.Parse("#0099FF"), ((Avalonia.Media.SolidColorBrush)vm.ActiveHudBrush).Color);

@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Net;
 using Avalonia.Headless.XUnit;
 using Microsoft.Extensions.DependencyInjection;
 using SelreRio.Core.Models;
@@ -45,9 +46,20 @@ public class TrayAndWindowLifeTests
     public async Task CheckUpdates_ReportsFailureWhenReleasesApiIsUnreachable()
     {
         using var ui = await UiHarness.StartAsync();
-        ui.Vm.CheckUpdatesCommand.Execute(null);
-        await TestEnvironment.WaitUntil(() => !ui.Vm.IsCheckingUpdates, 30000);
-        Assert.StartsWith("Failed to check for updates", ui.Vm.StatusMessage);
+        // The releases API is reached through a proxy that nothing serves, so the request fails
+        // here without leaving the machine; loopback requests go direct.
+        var proxy = HttpClient.DefaultProxy;
+        HttpClient.DefaultProxy = new WebProxy($"http://127.0.0.1:{TestEnvironment.FreePort()}", BypassOnLocal: true);
+        try
+        {
+            ui.Vm.CheckUpdatesCommand.Execute(null);
+            await TestEnvironment.WaitUntil(() => !ui.Vm.IsCheckingUpdates);
+            Assert.StartsWith("Failed to check for updates", ui.Vm.StatusMessage);
+        }
+        finally
+        {
+            HttpClient.DefaultProxy = proxy;
+        }
     }
 
     [AvaloniaFact]
@@ -59,13 +71,15 @@ public class TrayAndWindowLifeTests
         App.MainViewModel!.ExitApplicationAction = window.CloseForReal;
         window.Show();
         window.Width = 1111;
+        window.Position = new Avalonia.PixelPoint(40, 30);
 
         window.Close();
         Assert.False(window.IsVisible);
         Assert.NotEqual(1111, new ConfigManager(config.ConfigFilePath).CurrentConfig.WindowWidth);
 
         App.MainViewModel.ExitAppCommand.Execute(null);
-        Assert.Equal(1111, new ConfigManager(config.ConfigFilePath).CurrentConfig.WindowWidth);
+        var saved = new ConfigManager(config.ConfigFilePath).CurrentConfig;
+        Assert.Equal((1111d, 40d, 30d), (saved.WindowWidth, saved.WindowPositionX!.Value, saved.WindowPositionY!.Value));
 
         config.CurrentConfig.MinimizeToTrayOnClose = false;
         config.CurrentConfig.StartMinimizedToTray = true;

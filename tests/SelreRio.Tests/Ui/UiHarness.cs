@@ -6,6 +6,8 @@ using SelreRio.UI;
 using SelreRio.UI.ViewModels;
 
 [assembly: Avalonia.Headless.AvaloniaTestApplication(typeof(SelreRio.Tests.Ui.TestAppBuilder))]
+// The tests share one HOME, where some of them lay out a Steam install that game detection finds.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace SelreRio.Tests.Ui;
 
@@ -31,7 +33,7 @@ public sealed class UiHarness : IDisposable
     public string DocumentsPath => Path.Combine(Dir.Path, "Documents", "My Games", "Fallout 76");
     public string CustomIniPath => Path.Combine(DocumentsPath, "Fallout76Custom.ini");
 
-    private UiHarness(Action<TempDir>? prepare)
+    private UiHarness(Action<TempDir>? prepare, Action<IServiceCollection>? register)
     {
         Hub = new SelreRioModServer(TestEnvironment.FreePort());
         Hub.Start();
@@ -45,19 +47,21 @@ public sealed class UiHarness : IDisposable
         Config.CurrentConfig.Settings.GamePath = GamePath;
         Config.Save();
 
-        Services = new ServiceCollection().AddSelreRioCoreServices()
+        var collection = new ServiceCollection().AddSelreRioCoreServices()
             .AddSingleton(Config)
-            .AddSingleton<MainWindowViewModel>()
-            .BuildServiceProvider();
+            .AddSingleton<MainWindowViewModel>();
+        register?.Invoke(collection);
+        Services = collection.BuildServiceProvider();
         Vm = Services.GetRequiredService<MainWindowViewModel>();
     }
 
     /// <summary>
-    /// The view model once its catalog and mod scan have loaded.
+    /// The view model once its catalog and mod scan have loaded; register replaces services of
+    /// the container before it is built.
     /// </summary>
-    public static async Task<UiHarness> StartAsync(Action<TempDir>? prepare = null)
+    public static async Task<UiHarness> StartAsync(Action<TempDir>? prepare = null, Action<IServiceCollection>? register = null)
     {
-        var harness = new UiHarness(prepare);
+        var harness = new UiHarness(prepare, register);
         await TestEnvironment.WaitUntil(() => harness.Vm.CatalogMods.Count == 3 && !harness.Vm.IsScanning);
         return harness;
     }

@@ -1,6 +1,7 @@
 using System.Net;
 using System.Text;
 using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
 using Microsoft.Extensions.DependencyInjection;
 using NostrRelay;
 using SelreRio.Core.Crypto;
@@ -33,26 +34,62 @@ public class ViewModelJobsTests
         Assert.False(File.Exists(entry));
         Assert.False(File.Exists(task));
         Assert.False(new ConfigManager(ui.Config.ConfigFilePath).CurrentConfig.EnableAutostart);
+
+        // A task store that cannot be made (a file stands there) is a failed create.
+        Environment.SetEnvironmentVariable("SCHTASKS_STUB_DIR", ui.Config.ConfigFilePath);
+        try
+        {
+            Assert.False(ui.Services.GetRequiredService<ITaskSchedulerManager>().CreateElevatedTask());
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("SCHTASKS_STUB_DIR", null);
+        }
     }
 
     [AvaloniaFact]
-    public async Task AdvancedPaths_SaveResetAndRedetect()
+    public async Task AdvancedPaths_SaveResetToTheDetectedInstall_AndRedetectFollowsIt()
     {
-        using var ui = await UiHarness.StartAsync();
-        var otherDocs = Path.Combine(ui.Dir.Path, "OtherDocs");
-        Directory.CreateDirectory(otherDocs);
-        ui.Vm.GameDocumentsOverride = otherDocs;
-        ui.Vm.GameExecutableOverride = Path.Combine(ui.GamePath, "Fallout76.exe");
+        var steam = Path.Combine(Home, ".local", "share", "Steam", "steamapps");
+        var steamGame = Path.Combine(steam, "common", "Fallout76");
+        var steamDocs = Path.Combine(steam, "compatdata", "1151340", "pfx", "drive_c", "users", "steamuser", "Documents", "My Games", "Fallout 76");
+        Directory.CreateDirectory(steamDocs);
+        File.WriteAllText(Path.Combine(steamDocs, "Fallout76Custom.ini"), "[Archive]\nsResourceArchive2List=Steam.ba2\n");
+        Directory.CreateDirectory(Path.Combine(steamGame, "Data"));
+        File.WriteAllBytes(Path.Combine(steamGame, "Data", "Steam.ba2"), SelreRioModServer.CreateValidBa2Package("a.dds"));
+        try
+        {
+            using var ui = await UiHarness.StartAsync();
+            var ini = ui.Services.GetRequiredService<IniManager>();
+            var other = Directory.CreateDirectory(Path.Combine(ui.Dir.Path, "OtherInstall")).FullName;
+            var otherDocs = Directory.CreateDirectory(Path.Combine(ui.Dir.Path, "OtherDocs")).FullName;
+            ui.Vm.GameLocationSelector_ManualPath = other;
+            ui.Vm.GameDocumentsOverride = otherDocs;
 
-        ui.Vm.SaveAdvancedSettingsCommand.Execute(null);
-        var saved = new ConfigManager(ui.Config.ConfigFilePath).CurrentConfig;
-        Assert.Equal((otherDocs, ui.Vm.GameExecutableOverride), (saved.CustomDocumentsPath, saved.CustomGameExePath));
-        Assert.Equal(Path.Combine(otherDocs, "Fallout76Custom.ini"), ui.Services.GetRequiredService<IniManager>().CustomIniPath);
+            ui.Vm.SaveAdvancedSettingsCommand.Execute(null);
+            var saved = new ConfigManager(ui.Config.ConfigFilePath).CurrentConfig;
+            Assert.Equal((other, otherDocs, other), (saved.CustomGamePath, saved.CustomDocumentsPath, ui.Vm.GamePath));
+            Assert.Equal(Path.Combine(otherDocs, "Fallout76Custom.ini"), ini.CustomIniPath);
+            await TestEnvironment.WaitUntil(() => !ui.Vm.IsScanning);
 
-        ui.Vm.ResetPathsToDefaultCommand.Execute(null);
-        Assert.Equal("", new ConfigManager(ui.Config.ConfigFilePath).CurrentConfig.CustomDocumentsPath);
-        ui.Vm.RedetectGamePathsCommand.Execute(null);
-        Assert.Equal("Game path detection refreshed.", ui.Vm.StatusMessage);
+            ui.Vm.ResetPathsToDefaultCommand.Execute(null);
+            Assert.Equal((steamGame, ""), (ui.Vm.GamePath, new ConfigManager(ui.Config.ConfigFilePath).CurrentConfig.CustomDocumentsPath));
+            Assert.Equal(Path.Combine(steamDocs, "Fallout76Custom.ini"), ini.CustomIniPath);
+            await TestEnvironment.WaitUntil(() => ui.Vm.Mods.Count == 1 && ui.Vm.Mods[0].IsEnabled);
+            ui.Vm.SaveAdvancedSettingsCommand.Execute(null);
+            Assert.Equal("", new ConfigManager(ui.Config.ConfigFilePath).CurrentConfig.CustomGamePath);
+
+            var moved = Path.Combine(Home, ".steam", "steam", "steamapps", "common", "Fallout76");
+            Directory.CreateDirectory(Path.GetDirectoryName(moved)!);
+            Directory.Move(steamGame, moved);
+            ui.Vm.RedetectGamePathsCommand.Execute(null);
+            Assert.Equal(moved, ui.Vm.GamePath);
+        }
+        finally
+        {
+            Directory.Delete(Path.Combine(Home, ".local", "share", "Steam"), true);
+            if (Directory.Exists(Path.Combine(Home, ".steam"))) Directory.Delete(Path.Combine(Home, ".steam"), true);
+        }
     }
 
     [AvaloniaFact]
@@ -63,6 +100,7 @@ public class ViewModelJobsTests
         ui.Vm.RefreshDiagnosticLogTextCommand.Execute(null);
         Assert.Contains("marker line for the log view", ui.Vm.DiagnosticLogText);
         ui.Vm.ClearDiagnosticLogsCommand.Execute(null);
+        Dispatcher.UIThread.RunJobs();
         Assert.Equal("Diagnostic logs cleared successfully.", ui.Vm.DiagnosticLogText);
         Assert.DoesNotContain("marker line", DiagnosticLogger.GetFullLogText());
     }
@@ -181,6 +219,34 @@ public class ViewModelJobsTests
         ui.Vm.HandleException(new InvalidOperationException("boom"), "Background failure");
         await TestEnvironment.WaitUntil(() => ui.Vm.HasError);
         Assert.Equal(("Background failure", "boom", "InvalidOperationException"), (ui.Vm.ErrorTitle, ui.Vm.ErrorMessage, ui.Vm.ExceptionType));
+    }
+
+    [AvaloniaFact]
+    public async Task UpdateWithWrongChecksum_EndsOnUpdateFailed_WithNoLateProgress()
+    {
+        using var ui = await UiHarness.StartAsync(register: services => services.AddSingleton(new HttpClient(new UpdateHost())));
+        await TestEnvironment.WaitUntil(() => ui.Vm.UpdateAvailable);
+
+        await ui.Vm.DownloadAndInstallUpdateCommand.ExecuteAsync(null);
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal(("Update failed", 0d), (ui.Vm.UpdateStatus, ui.Vm.DownloadProgress));
+        Assert.Contains("SHA256", ui.Vm.ErrorMessage);
+    }
+
+    /// <summary>
+    /// Answers the update endpoint in process, with release 2.0.0 whose package does not match its
+    /// SHA256; other requests (the local hub's) go on as usual.
+    /// </summary>
+    private sealed class UpdateHost() : DelegatingHandler(new HttpClientHandler())
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken) =>
+            request.RequestUri!.Host != "updates.example" ? base.SendAsync(request, cancellationToken)
+            : Task.FromResult(new HttpResponseMessage
+            {
+                Content = request.RequestUri.AbsolutePath == "/api/update"
+                    ? new StringContent($"{{\"version\":\"2.0.0\",\"downloadUrl\":\"https://updates.example/p.zip\",\"sha256\":\"{new string('0', 64)}\"}}")
+                    : new ByteArrayContent(new byte[] { 1, 2, 3 })
+            });
     }
 
     [AvaloniaFact]
