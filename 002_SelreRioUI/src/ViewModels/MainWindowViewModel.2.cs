@@ -312,8 +312,7 @@ public partial class MainWindowViewModel : ViewModelBase
         _configManager.Save(cfg);
 
         // The game path, the INI services and the mod list follow the detected install.
-        RefreshGameLocation();
-        ReloadModList();
+        ApplyGameLocationAndRescan();
     }
 
     [RelayCommand]
@@ -966,8 +965,18 @@ public partial class MainWindowViewModel : ViewModelBase
     private void SuiteDetectionRefreshSync()
     {
         GameLocationSelector_Update(_gamePathDiscovery.Discover());
+        ApplyGameLocationAndRescan();
+    }
+
+    /// <summary>
+    /// Applies the selected location and rescans the mods once: a changed game path starts its own
+    /// rescan, so only an unchanged one is rescanned here (the INI folder may still have moved).
+    /// </summary>
+    private void ApplyGameLocationAndRescan()
+    {
+        var gamePath = GamePath;
         RefreshGameLocation();
-        ReloadModList();
+        if (GamePath == gamePath) ReloadModList();
     }
 
     private void ReloadModList() => RefreshModsAsync().FireAndForget();
