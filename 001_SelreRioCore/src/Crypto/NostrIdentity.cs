@@ -41,7 +41,7 @@ public class NostrIdentity
         }
 
         var pubInfo = _ecdsa.ExportSubjectPublicKeyInfo();
-        PublicKey = Convert.ToHexString(pubInfo).ToLowerInvariant().Substring(0, 64);
+        PublicKey = Convert.ToHexString(pubInfo).ToLowerInvariant();
     }
 
     public string Sign(string hashHex)

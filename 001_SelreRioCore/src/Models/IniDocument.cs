@@ -17,8 +17,8 @@ public class IniSection
     public Dictionary<string, string> KeyValues { get; set; } = new(StringComparer.OrdinalIgnoreCase);
 
     /// <summary>
-    /// Raw lines starting with comments (; or #) or blank space that occur inside this section.
-    /// The comments are written back during saves; the blank lines are not.
+    /// Raw lines starting with comments (; or #), blank space or other lines without a key that occur
+    /// inside this section. All but the blank lines are written back during saves.
     /// </summary>
     public List<string> CommentsAndBlankLines { get; set; } = new();
 
@@ -51,7 +51,7 @@ public class IniDocument
     public Dictionary<string, IniSection> Sections { get; } = new(StringComparer.OrdinalIgnoreCase);
 
     /// <summary>
-    /// Raw lines starting with comments (; or #) or empty lines appearing before any section heading.
+    /// Raw lines appearing before any section heading (comments, empty lines and any other text).
     /// </summary>
     public List<string> HeaderComments { get; } = new();
 
@@ -147,6 +147,14 @@ public class IniDocument
                         var value = trimmed.Substring(separatorIndex + 1).Trim();
                         currentSection.SetValue(key, value);
                     }
+                    else
+                    {
+                        currentSection.CommentsAndBlankLines.Add(rawLine);
+                    }
+                }
+                else
+                {
+                    doc.HeaderComments.Add(rawLine);
                 }
             }
 
@@ -207,7 +215,7 @@ public class IniDocument
             {
                 sb.AppendLine($"[{section.Key}]");
 
-                // Write section-level comments. Blank lines are left out: the spacer written after
+                // Write section-level comments and keyless lines. Blank lines are left out: the spacer written after
                 // each section is read back as one, so keeping them would add a line per save.
                 foreach (var commentLine in section.Value.CommentsAndBlankLines.Where(l => !string.IsNullOrWhiteSpace(l)))
                 {

@@ -96,7 +96,7 @@ public class NewsFeedService
 
     private async Task<string?> FetchRawWithFallbackAsync(string fileName)
     {
-        string primaryUrl = BaseFeedUrl.TrimEnd('/') + "/" + fileName.TrimStart('/');
+        string primaryUrl = PrimaryFeedUrl.TrimEnd('/') + "/" + fileName.TrimStart('/');
         string secondaryUrl = SecondaryFeedUrl.TrimEnd('/') + "/" + fileName.TrimStart('/');
 
         // HTTPS Enforcement Check

@@ -44,12 +44,14 @@ namespace SelreRio.Core.Services
             try
             {
                 await _webSocket.ConnectAsync(new Uri(_relayUrl), ct);
-                _ = ReceiveLoopAsync(ct);
+                _ = ReceiveLoopAsync(ct).ContinueWith(t => Console.WriteLine("Nostr receive error: " + t.Exception!.GetBaseException().Message),
+                    TaskContinuationOptions.OnlyOnFaulted);
                 await SubscribeAsync(ct);
             }
             catch (Exception ex)
             {
                 Console.WriteLine("Nostr connection error: " + ex.Message);
+                throw;
             }
         }
 

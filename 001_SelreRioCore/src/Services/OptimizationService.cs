@@ -117,6 +117,7 @@ public class OptimizationService
         catch (Exception ex)
         {
             Console.WriteLine("Failed to apply pro preset: " + ex.Message);
+            throw;
         }
     }
 }

@@ -357,6 +357,7 @@ public partial class MainWindowViewModel : ViewModelBase
             _suppressRefresh = false;
             ModBrowserStatus = $"Failed to load catalog: {ex.Message}";
             ErrorMessage = ex.Message;
+            HasError = true;
         }
         finally
         {
@@ -412,12 +413,14 @@ public partial class MainWindowViewModel : ViewModelBase
             {
                 ModBrowserStatus = $"Failed to install {item.Title}: {result.Error}";
                 ErrorMessage = result.Error ?? "Unknown error";
+                HasError = true;
             }
         }
         catch (Exception ex)
         {
             item.IsInstalling = false;
             ErrorMessage = ex.Message;
+            HasError = true;
             ModBrowserStatus = $"Failed: {item.Title}";
         }
     }

@@ -1,4 +1,5 @@
 using System.Net;
+using System.Security.Cryptography;
 using System.Text;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
@@ -269,6 +270,10 @@ public class ViewModelJobsTests
             await Task.Delay(50);
             await bob.RefreshMessagesCommand.ExecuteAsync(null);
         }
-        Assert.Equal("WTB plans", Assert.Single(bob.Messages).content);
+        var received = Assert.Single(bob.Messages);
+        Assert.Equal("WTB plans", received.content);
+        using var publicKey = ECDsa.Create();
+        publicKey.ImportSubjectPublicKeyInfo(Convert.FromHexString(received.pubkey), out _);
+        Assert.True(publicKey.VerifyHash(Convert.FromHexString(received.id), Convert.FromHexString(received.sig)));
     }
 }
