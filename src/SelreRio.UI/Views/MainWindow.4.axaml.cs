@@ -1,7 +1,0 @@
-using Avalonia.Controls;
-
-namespace SelreRio.UI.Views;
-
-public partial class MainWindow : Window
-{
-}
