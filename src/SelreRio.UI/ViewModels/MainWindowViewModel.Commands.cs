@@ -13,8 +13,6 @@ using CommunityToolkit.Mvvm.Input;
 using SelreRio.Core.Models;
 using SelreRio.Core.Services;
 using Microsoft.Extensions.DependencyInjection;
-// The view model's diagnostic service is the process-wide DiagnosticLogger.
-using _diagnosticService = SelreRio.Core.Services.DiagnosticLogger;
 
 namespace SelreRio.UI.ViewModels;
 
@@ -192,7 +190,7 @@ public partial class MainWindowViewModel : ViewModelBase
     [RelayCommand]
     private void LaunchGame()
     {
-        ExeLauncher_LaunchGame();
+        LaunchGameExecutable();
     }
 
     [RelayCommand]
@@ -218,7 +216,7 @@ public partial class MainWindowViewModel : ViewModelBase
                 // operating-system path.
                 var selectedPath = files[0].Path.LocalPath;
                 GameExecutableOverride = selectedPath;
-                GameLocationSelector_SetManual(selectedPath);
+                SetManualGameLocation(selectedPath);
             }
         }
     }
@@ -248,7 +246,7 @@ public partial class MainWindowViewModel : ViewModelBase
                     GameExecutable = foundPaths.GameExecutable,
                     DocumentsPath = selectedPath
                 };
-                GameLocationSelector_Update(updated);
+                UpdateGameLocation(updated);
             }
         }
     }
@@ -259,7 +257,7 @@ public partial class MainWindowViewModel : ViewModelBase
         // 1. Save config
         var cfg = _configManager.CurrentConfig;
         cfg.CustomGameExePath = GameExecutableOverride;
-        cfg.CustomGamePath = GameLocationSelector_ManualPath;
+        cfg.CustomGamePath = ManualGamePath;
         cfg.CustomDocumentsPath = GameDocumentsOverride;
         cfg.EnableAutostart = EnableAutostart;
         cfg.UseElevatedTaskSchedulerAutostart = UseElevatedTaskSchedulerAutostart;
@@ -268,11 +266,11 @@ public partial class MainWindowViewModel : ViewModelBase
         _configManager.Save(cfg);
 
         // 2. Update Documents path tracking if Docs were manually overridden
-        var currentPaths = GameLocationSelector_GetPaths();
+        var currentPaths = GetSelectedGamePaths();
         // An empty documents path leaves the monitor's current path in place.
         if (!string.IsNullOrEmpty(currentPaths.DocumentsPath))
         {
-            _documentsMonitor.SetGameDocumentsPath(currentPaths.DocumentsPath);
+            _iniManager.SetGameDocumentsPath(currentPaths.DocumentsPath);
         }
 
         // 3. Restart logs watchdog to reflect custom directory instantly
@@ -299,10 +297,10 @@ public partial class MainWindowViewModel : ViewModelBase
         // paths. The config stores empty strings, not null.
         GameExecutableOverride = "";
         GameDocumentsOverride = "";
-        GameLocationSelector_ManualPath = "";
+        ManualGamePath = "";
 
         var foundPaths = _gamePathDiscovery.Discover();
-        GameLocationSelector_Update(foundPaths);
+        UpdateGameLocation(foundPaths);
 
         // Persist reset
         var cfg = _configManager.CurrentConfig;
@@ -318,13 +316,13 @@ public partial class MainWindowViewModel : ViewModelBase
     [RelayCommand]
     private void RefreshDiagnosticLogText()
     {
-        DiagnosticLogText = _diagnosticService.GetFullLogText();
+        DiagnosticLogText = DiagnosticLogger.GetFullLogText();
     }
 
     [RelayCommand]
     private void ClearDiagnosticLogs()
     {
-        _diagnosticService.Clear();
+        DiagnosticLogger.Clear();
         DiagnosticLogText = "Diagnostic logs cleared successfully.";
     }
 
@@ -343,8 +341,8 @@ public partial class MainWindowViewModel : ViewModelBase
             if (folders != null && folders.Count > 0)
             {
                 var selectedDir = folders[0].Path.LocalPath;
-                GameLocationSelector_SetManual(selectedDir);
-                _diagnosticService.Log($"Manual game path selected: {selectedDir}");
+                SetManualGameLocation(selectedDir);
+                DiagnosticLogger.Log($"Manual game path selected: {selectedDir}");
             }
         }
     }
@@ -367,7 +365,7 @@ public partial class MainWindowViewModel : ViewModelBase
     {
         if (!string.IsNullOrEmpty(key))
         {
-            ArchiveKeyManager_ActiveKey = key;
+            ActiveArchiveKey = key;
             var cfg = _configManager.CurrentConfig;
             // Detection refresh runs only when the key really changed, so selecting the active key
             // again costs nothing.
@@ -458,7 +456,7 @@ public partial class MainWindowViewModel : ViewModelBase
 
         HasConflicts = ConflictingMods.Count > 0;
         StatusMessage = $"Scan complete. Found {ConflictingMods.Count} conflicting assets in {ConflictedFilesCount} files/counts.";
-        _diagnosticService.Log(StatusMessage);
+        DiagnosticLogger.Log(StatusMessage);
 
         IsScanning = false;
     }
@@ -467,8 +465,8 @@ public partial class MainWindowViewModel : ViewModelBase
     private void SaveProfile()
     {
         var archives = CurrentArchiveList();
-        File.WriteAllLines(ModManager_PluginsFilePath, archives);
-        _modProfileManager.SaveProfile(new ModProfile { Name = LoadOrderProfileName, TargetArchiveKey = ArchiveKeyManager_ActiveKey, EnabledMods = archives });
+        File.WriteAllLines(PluginsFilePath, archives);
+        _modProfileManager.SaveProfile(new ModProfile { Name = LoadOrderProfileName, TargetArchiveKey = ActiveArchiveKey, EnabledMods = archives });
         string path = Path.Combine(_modProfileManager.ProfilesDirectory, LoadOrderProfileName + ".json");
         StatusMessage = $"Load Order profile saved to local path: {path}";
     }
@@ -479,15 +477,15 @@ public partial class MainWindowViewModel : ViewModelBase
         if (_modProfileManager.LoadProfile(LoadOrderProfileName) is { } profile)
         {
             var (files, key) = (profile.EnabledMods, profile.TargetArchiveKey);
-            ArchiveKeyManager_ActiveKey = key;
-            string pluginsPath = ModManager_PluginsFilePath;
+            ActiveArchiveKey = key;
+            string pluginsPath = PluginsFilePath;
             // The whole plugins file and the INI's archive list are replaced by the profile's
             // list before the mod list is reloaded.
             File.WriteAllLines(pluginsPath, files);
             WriteArchiveList(files);
             ReloadModList();
             StatusMessage = $"Successfully restored profile from fallout76_load_order_profile.json.";
-            _diagnosticService.Log(StatusMessage);
+            DiagnosticLogger.Log(StatusMessage);
         }
         else
         {
@@ -525,7 +523,7 @@ public partial class MainWindowViewModel : ViewModelBase
                 if (copiedCount > 0)
                 {
                     StatusMessage = $"Successfully installed {copiedCount} files to the Data folder.";
-                    _diagnosticService.Log(StatusMessage);
+                    DiagnosticLogger.Log(StatusMessage);
                     ReloadModList();
                 }
             }
@@ -560,7 +558,7 @@ public partial class MainWindowViewModel : ViewModelBase
         else
         {
             StatusMessage = $"Applied visual preset: {presetKey}.";
-            _diagnosticService.Log(StatusMessage);
+            DiagnosticLogger.Log(StatusMessage);
         }
 
         // Persist changes to configuration
@@ -598,7 +596,7 @@ public partial class MainWindowViewModel : ViewModelBase
         StatusMessage = result.Warning != null 
             ? $"Failed to apply settings: {result.Warning}" 
             : $"Applied {result.AppliedCount} customized preference settings successfully.";
-        _diagnosticService.Log(StatusMessage);
+        DiagnosticLogger.Log(StatusMessage);
     }
 
     [RelayCommand]
@@ -607,7 +605,7 @@ public partial class MainWindowViewModel : ViewModelBase
         try
         {
             // Perform real-time asynchronous HTTP GET request to retrieve RSS 2.0 XML
-            _diagnosticService.Log("Dispatching HTTP GET request to Bethesda.net/feeds/v2/gamenews.rss...");
+            DiagnosticLogger.Log("Dispatching HTTP GET request to Bethesda.net/feeds/v2/gamenews.rss...");
             var httpClient = App.Services.GetRequiredService<IHttpClientService>();
             string responseXml = await httpClient.GetRssFeedXmlAsync();
 
@@ -620,11 +618,11 @@ public partial class MainWindowViewModel : ViewModelBase
                 F76NewsItems.Add(item);
             }
 
-            _diagnosticService.Log($"Fetched and parsed {F76NewsItems.Count} dynamic F76 developer news patch updates from Bethesda.net RSS 2.0 API.");
+            DiagnosticLogger.Log($"Fetched and parsed {F76NewsItems.Count} dynamic F76 developer news patch updates from Bethesda.net RSS 2.0 API.");
         }
         catch (Exception ex)
         {
-            _diagnosticService.Log($"Error retrieving RSS news feed payload: {ex.Message}");
+            DiagnosticLogger.Log($"Error retrieving RSS news feed payload: {ex.Message}");
             // A failed fetch replaces the list with a single error entry, so the view never shows
             // stale items.
             F76NewsItems.Clear();
@@ -645,7 +643,7 @@ public partial class MainWindowViewModel : ViewModelBase
         if (WindowedModeCompatibilityWarning)
         {
             StatusMessage = "Cannot optimize windowed mode: executable patch is active.";
-            _diagnosticService.Log(StatusMessage);
+            DiagnosticLogger.Log(StatusMessage);
             return;
         }
 
@@ -667,7 +665,7 @@ public partial class MainWindowViewModel : ViewModelBase
         ApplyPreset("MaxQospy");
 
         StatusMessage = "Quick-Optimize settings applied successfully! Double-click graphics manager agent icon in tray to open JIP Surge graphics panel.";
-        _diagnosticService.Log(StatusMessage);
+        DiagnosticLogger.Log(StatusMessage);
     }
 
     [RelayCommand]
@@ -680,7 +678,7 @@ public partial class MainWindowViewModel : ViewModelBase
             const string repoName = "Fallout76-System-Configuration";
             const string currentVersion = "v1.3.5";
 
-            _diagnosticService.Log($"Checking for suite updates on GitHub releases API (https://api.github.com/repos/{repoOwner}/{repoName}/releases/latest)...");
+            DiagnosticLogger.Log($"Checking for suite updates on GitHub releases API (https://api.github.com/repos/{repoOwner}/{repoName}/releases/latest)...");
 
             // Perform real GitHub API network request using HttpClient.
             using var httpClient = new HttpClient();
@@ -735,29 +733,29 @@ public partial class MainWindowViewModel : ViewModelBase
                     UpdateDialogText = $"Version {LatestVersion} of F76 System Configuration is available! (You have {currentVersion}).\n\n{ReleaseBody}";
                     IsUpdateDialogOpen = true;
                     StatusMessage = $"Update available on GitHub: {LatestVersion}.";
-                    _diagnosticService.Log(StatusMessage);
+                    DiagnosticLogger.Log(StatusMessage);
                 }
                 else
                 {
                     StatusMessage = $"You are running the latest version ({currentVersion}).";
-                    _diagnosticService.Log(StatusMessage);
+                    DiagnosticLogger.Log(StatusMessage);
                 }
             }
             else if (response.StatusCode == System.Net.HttpStatusCode.NotFound)
             {
                 StatusMessage = $"No GitHub releases found for {repoOwner}/{repoName}. You are running the current local build ({currentVersion}).";
-                _diagnosticService.Log(StatusMessage);
+                DiagnosticLogger.Log(StatusMessage);
             }
             else
             {
                 StatusMessage = $"Failed to check for updates: GitHub API returned {response.StatusCode}.";
-                _diagnosticService.Log(StatusMessage);
+                DiagnosticLogger.Log(StatusMessage);
             }
         }
         catch (Exception ex)
         {
             StatusMessage = $"Failed to check for updates: {ex.Message}";
-            _diagnosticService.Log(StatusMessage);
+            DiagnosticLogger.Log(StatusMessage);
         }
         finally
         {
@@ -814,7 +812,7 @@ public partial class MainWindowViewModel : ViewModelBase
     /// <summary>
     /// The INI manager every INI service shares; pointing it at a Documents folder points them all.
     /// </summary>
-    private IniManager _documentsMonitor = null!;
+    private IniManager _iniManager = null!;
     private LogWatchdog _logWatchdog = null!;
     private ConflictManager _modScanner = null!;
     private ProfileManager _modProfileManager = null!;
@@ -833,13 +831,13 @@ public partial class MainWindowViewModel : ViewModelBase
     [ObservableProperty] public partial string CurrentSuiteMode { get; set; } = string.Empty;
     [ObservableProperty] public partial string StatusMessage { get; set; } = "Ready.";
     [ObservableProperty] public partial string DiagnosticLogText { get; set; } = string.Empty;
-    [ObservableProperty] public partial string ArchiveKeyManager_ActiveKey { get; set; } = IniManager.Archive2ListKey;
+    [ObservableProperty] public partial string ActiveArchiveKey { get; set; } = IniManager.Archive2ListKey;
 
     [ObservableProperty] public partial string GameExecutableOverride { get; set; } = string.Empty;
     [ObservableProperty] public partial string GameDocumentsOverride { get; set; } = string.Empty;
-    [ObservableProperty] public partial string GameLocationSelector_ManualPath { get; set; } = string.Empty;
-    [ObservableProperty] public partial string GameLocationSelector_ExecutablePath { get; set; } = string.Empty;
-    [ObservableProperty] public partial string GameLocationSelector_DocumentsPath { get; set; } = string.Empty;
+    [ObservableProperty] public partial string ManualGamePath { get; set; } = string.Empty;
+    [ObservableProperty] public partial string GameExecutablePath { get; set; } = string.Empty;
+    [ObservableProperty] public partial string GameDocumentsPath { get; set; } = string.Empty;
 
     [ObservableProperty] public partial bool BorderlessWindow { get; set; }
     [ObservableProperty] public partial bool DisableIntro { get; set; }
@@ -872,7 +870,7 @@ public partial class MainWindowViewModel : ViewModelBase
     /// <summary>
     /// A plain-text copy of the load order that the profile commands write beside the config.
     /// </summary>
-    public string ModManager_PluginsFilePath => Path.Combine(Path.GetDirectoryName(_configManager.ConfigFilePath)!, "plugins.txt");
+    public string PluginsFilePath => Path.Combine(Path.GetDirectoryName(_configManager.ConfigFilePath)!, "plugins.txt");
 
     /// <summary>
     /// Takes the shared services from the app's container and the saved choices from its config.
@@ -883,7 +881,7 @@ public partial class MainWindowViewModel : ViewModelBase
         _autostartManager = services.GetRequiredService<AutostartManager>();
         _taskSchedulerManager = services.GetRequiredService<ITaskSchedulerManager>();
         _gamePathDiscovery = services.GetRequiredService<GamePathDiscovery>();
-        _documentsMonitor = services.GetRequiredService<IniManager>();
+        _iniManager = services.GetRequiredService<IniManager>();
         _logWatchdog = services.GetRequiredService<LogWatchdog>();
         _modScanner = services.GetRequiredService<ConflictManager>();
         _modProfileManager = services.GetRequiredService<ProfileManager>();
@@ -901,12 +899,12 @@ public partial class MainWindowViewModel : ViewModelBase
         _startMinimizedToTray = cfg.StartMinimizedToTray;
         _minimizeToTrayOnClose = cfg.MinimizeToTrayOnClose;
 #pragma warning restore MVVMTK0034
-        ArchiveKeyManager_ActiveKey = cfg.ActiveFallout76IniArchive2Key;
+        ActiveArchiveKey = cfg.ActiveFallout76IniArchive2Key;
         CurrentSuiteMode = cfg.LastSelectedMode;
         GameExecutableOverride = cfg.CustomGameExePath;
         GameDocumentsOverride = cfg.CustomDocumentsPath;
-        GameLocationSelector_ManualPath = cfg.CustomGamePath;
-        GameLocationSelector_Update(_gamePathDiscovery.Discover());
+        ManualGamePath = cfg.CustomGamePath;
+        UpdateGameLocation(_gamePathDiscovery.Discover());
 
         _logWatchdog.Wired = VaultLogService.StartMonitoring();
         _logWatchdog.Start();
@@ -916,24 +914,24 @@ public partial class MainWindowViewModel : ViewModelBase
     /// <summary>
     /// A picked executable or folder becomes the manual game location and the game path.
     /// </summary>
-    private void GameLocationSelector_SetManual(string path)
+    private void SetManualGameLocation(string path)
     {
         var isExecutable = File.Exists(path);
-        GameLocationSelector_ManualPath = isExecutable ? Path.GetDirectoryName(path)! : path;
-        GameLocationSelector_ExecutablePath = isExecutable ? path : Path.Combine(path, GamePathDiscovery.GameExecutableName);
-        GamePath = GameLocationSelector_ManualPath;
+        ManualGamePath = isExecutable ? Path.GetDirectoryName(path)! : path;
+        GameExecutablePath = isExecutable ? path : Path.Combine(path, GamePathDiscovery.GameExecutableName);
+        GamePath = ManualGamePath;
     }
 
-    private void GameLocationSelector_Update(GamePaths paths)
+    private void UpdateGameLocation(GamePaths paths)
     {
-        GameLocationSelector_ExecutablePath = paths.GameExecutable;
-        GameLocationSelector_DocumentsPath = paths.DocumentsPath;
+        GameExecutablePath = paths.GameExecutable;
+        GameDocumentsPath = paths.DocumentsPath;
     }
 
-    private GamePaths GameLocationSelector_GetPaths() => new()
+    private GamePaths GetSelectedGamePaths() => new()
     {
-        GameExecutable = string.IsNullOrEmpty(GameExecutableOverride) ? GameLocationSelector_ExecutablePath : GameExecutableOverride,
-        DocumentsPath = string.IsNullOrEmpty(GameDocumentsOverride) ? GameLocationSelector_DocumentsPath : GameDocumentsOverride
+        GameExecutable = string.IsNullOrEmpty(GameExecutableOverride) ? GameExecutablePath : GameExecutableOverride,
+        DocumentsPath = string.IsNullOrEmpty(GameDocumentsOverride) ? GameDocumentsPath : GameDocumentsOverride
     };
 
     /// <summary>
@@ -942,9 +940,9 @@ public partial class MainWindowViewModel : ViewModelBase
     /// </summary>
     private void RefreshGameLocation()
     {
-        var paths = GameLocationSelector_GetPaths();
-        var gameDir = !string.IsNullOrEmpty(GameLocationSelector_ManualPath)
-            ? GameLocationSelector_ManualPath
+        var paths = GetSelectedGamePaths();
+        var gameDir = !string.IsNullOrEmpty(ManualGamePath)
+            ? ManualGamePath
             : Path.GetDirectoryName(paths.GameExecutable);
         if (!string.IsNullOrEmpty(gameDir) && Directory.Exists(gameDir) && gameDir != GamePath)
         {
@@ -952,7 +950,7 @@ public partial class MainWindowViewModel : ViewModelBase
         }
         if (!string.IsNullOrEmpty(paths.DocumentsPath))
         {
-            _documentsMonitor.SetGameDocumentsPath(paths.DocumentsPath);
+            _iniManager.SetGameDocumentsPath(paths.DocumentsPath);
         }
         StatusMessage = $"Game: {(string.IsNullOrEmpty(GamePath) ? "not found" : GamePath)}; INI folder: {paths.DocumentsPath}";
     }
@@ -964,7 +962,7 @@ public partial class MainWindowViewModel : ViewModelBase
     /// </summary>
     private void SuiteDetectionRefreshSync()
     {
-        GameLocationSelector_Update(_gamePathDiscovery.Discover());
+        UpdateGameLocation(_gamePathDiscovery.Discover());
         ApplyGameLocationAndRescan();
     }
 
@@ -981,9 +979,9 @@ public partial class MainWindowViewModel : ViewModelBase
 
     private void ReloadModList() => RefreshModsAsync().FireAndForget();
 
-    private void ExeLauncher_LaunchGame()
+    private void LaunchGameExecutable()
     {
-        var exe = GameLocationSelector_GetPaths().GameExecutable;
+        var exe = GetSelectedGamePaths().GameExecutable;
         if (string.IsNullOrEmpty(exe) && !string.IsNullOrEmpty(GamePath))
         {
             exe = Path.Combine(GamePath, GamePathDiscovery.GameExecutableName);
@@ -995,20 +993,20 @@ public partial class MainWindowViewModel : ViewModelBase
         }
         Process.Start(new ProcessStartInfo(exe) { WorkingDirectory = Path.GetDirectoryName(exe), UseShellExecute = true });
         StatusMessage = $"Launched {Path.GetFileName(exe)}.";
-        _diagnosticService.Log(StatusMessage);
+        DiagnosticLogger.Log(StatusMessage);
     }
 
     private List<string> CurrentArchiveList()
     {
-        _documentsMonitor.Reload();
-        return _documentsMonitor.GetResourceList(ArchiveKeyManager_ActiveKey);
+        _iniManager.Reload();
+        return _iniManager.GetResourceList(ActiveArchiveKey);
     }
 
     private void WriteArchiveList(List<string> archives)
     {
-        _documentsMonitor.Reload();
-        _documentsMonitor.SetResourceArchiveList(archives, ArchiveKeyManager_ActiveKey);
-        _documentsMonitor.SaveAll();
+        _iniManager.Reload();
+        _iniManager.SetResourceArchiveList(archives, ActiveArchiveKey);
+        _iniManager.SaveAll();
     }
 
     /// <summary>

@@ -361,7 +361,7 @@ public partial class MainWindowViewModel : ViewModelBase
             OnPropertyChanged(name);
         }
         if (_loadingVisuals || _iniLivePreview == null) return;
-        WriteVisualsToIni(() => _iniLivePreview.WritePipboyHudSettings(_documentsMonitor, new PipboyHudColorModel
+        WriteVisualsToIni(() => _iniLivePreview.WritePipboyHudSettings(_iniManager, new PipboyHudColorModel
         {
             PipboyColor = IniLivePreviewService.FloatToColor((float)PipboyRed, (float)PipboyGreen, (float)PipboyBlue),
             QuickboyColor = IniLivePreviewService.FloatToColor((float)QuickboyRed, (float)QuickboyGreen, (float)QuickboyBlue)
@@ -438,7 +438,7 @@ public partial class MainWindowViewModel : ViewModelBase
             OnPropertyChanged(name);
         }
         if (_loadingVisuals || _iniLivePreview == null) return;
-        WriteVisualsToIni(() => _iniLivePreview.WriteSpotlightSettings(_documentsMonitor, new SpotlightModel
+        WriteVisualsToIni(() => _iniLivePreview.WriteSpotlightSettings(_iniManager, new SpotlightModel
         {
             SpotlightColor = SpotlightColor,
             Radius = (float)SpotlightRadius,
@@ -450,7 +450,7 @@ public partial class MainWindowViewModel : ViewModelBase
     {
         try
         {
-            _documentsMonitor.Reload();
+            _iniManager.Reload();
             write();
         }
         catch (Exception ex)
@@ -467,10 +467,10 @@ public partial class MainWindowViewModel : ViewModelBase
         _loadingVisuals = true;
         try
         {
-            var hud = _iniLivePreview.ReadPipboyHudSettings(_documentsMonitor);
+            var hud = _iniLivePreview.ReadPipboyHudSettings(_iniManager);
             (PipboyRed, PipboyGreen, PipboyBlue) = (hud.PipboyR, hud.PipboyG, hud.PipboyB);
             (QuickboyRed, QuickboyGreen, QuickboyBlue) = (hud.QuickboyR, hud.QuickboyG, hud.QuickboyB);
-            var spot = _iniLivePreview.ReadSpotlightSettings(_documentsMonitor);
+            var spot = _iniLivePreview.ReadSpotlightSettings(_iniManager);
             var color = spot.SpotlightColor;
             (SpotlightRed, SpotlightGreen, SpotlightBlue) = (color.R, color.G, color.B);
             (SpotlightRadius, SpotlightIntensity) = (spot.Radius, spot.Intensity);

@@ -64,7 +64,7 @@ public class ViewModelJobsTests
             var ini = ui.Services.GetRequiredService<IniManager>();
             var other = Directory.CreateDirectory(Path.Combine(ui.Dir.Path, "OtherInstall")).FullName;
             var otherDocs = Directory.CreateDirectory(Path.Combine(ui.Dir.Path, "OtherDocs")).FullName;
-            ui.Vm.GameLocationSelector_ManualPath = other;
+            ui.Vm.ManualGamePath = other;
             ui.Vm.GameDocumentsOverride = otherDocs;
 
             ui.Vm.SaveAdvancedSettingsCommand.Execute(null);
@@ -135,7 +135,7 @@ public class ViewModelJobsTests
         File.WriteAllText(ui.CustomIniPath, "[Archive]\nsResourceArchive2List=Z.ba2\n");
         ui.Vm.LoadProfileCommand.Execute(null);
         Assert.Contains("sResourceArchive2List=A.ba2, B.ba2", File.ReadAllText(ui.CustomIniPath));
-        Assert.Equal(new[] { "A.ba2", "B.ba2" }, File.ReadAllLines(ui.Vm.ModManager_PluginsFilePath));
+        Assert.Equal(new[] { "A.ba2", "B.ba2" }, File.ReadAllLines(ui.Vm.PluginsFilePath));
 
         ui.Vm.DeleteProfileCommand.Execute(null);
         ui.Vm.LoadProfileCommand.Execute(null);
