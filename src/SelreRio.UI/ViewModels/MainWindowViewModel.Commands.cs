@@ -373,7 +373,7 @@ public partial class MainWindowViewModel : ViewModelBase
             {
                 cfg.ActiveFallout76IniArchive2Key = key;
                 _configManager.Save(cfg);
-                SuiteDetectionRefreshSync();
+                SuiteDetectionRefresh();
             }
         }
     }
@@ -518,7 +518,7 @@ public partial class MainWindowViewModel : ViewModelBase
             if (files != null && files.Count > 0)
             {
                 var filesList = files.Select(f => f.Path.LocalPath).ToList();
-                int copiedCount = await _modInstaller.InstallAsync(filesList, AppContext.BaseDirectory);
+                int copiedCount = await _modService.InstallAsync(filesList, AppContext.BaseDirectory);
                 // When no file was copied, the status message and the mod list are left untouched.
                 if (copiedCount > 0)
                 {
@@ -816,7 +816,6 @@ public partial class MainWindowViewModel : ViewModelBase
     private LogWatchdog _logWatchdog = null!;
     private ConflictManager _modScanner = null!;
     private ProfileManager _modProfileManager = null!;
-    private IModService _modInstaller = null!;
     private VisualPresetManager _presetManager = null!;
     private QoLManager _qolManager = null!;
     private List<ModConflict> _lastConflictResults = new();
@@ -885,7 +884,6 @@ public partial class MainWindowViewModel : ViewModelBase
         _logWatchdog = services.GetRequiredService<LogWatchdog>();
         _modScanner = services.GetRequiredService<ConflictManager>();
         _modProfileManager = services.GetRequiredService<ProfileManager>();
-        _modInstaller = services.GetRequiredService<IModService>();
         _presetManager = services.GetRequiredService<VisualPresetManager>();
         _qolManager = services.GetRequiredService<QoLManager>();
         _iniLivePreview = services.GetRequiredService<IniLivePreviewService>();
@@ -955,12 +953,10 @@ public partial class MainWindowViewModel : ViewModelBase
         StatusMessage = $"Game: {(string.IsNullOrEmpty(GamePath) ? "not found" : GamePath)}; INI folder: {paths.DocumentsPath}";
     }
 
-    private void SuiteDetectionRefresh() => SuiteDetectionRefreshSync();
-
     /// <summary>
     /// Detects the install again, applies it and rescans the mods with the active archive key.
     /// </summary>
-    private void SuiteDetectionRefreshSync()
+    private void SuiteDetectionRefresh()
     {
         UpdateGameLocation(_gamePathDiscovery.Discover());
         ApplyGameLocationAndRescan();
