@@ -140,7 +140,7 @@ public class App : Application
             }
         };
 
-        System.Threading.Tasks.TaskScheduler.UnobservedTaskException += (s, e) =>
+        TaskScheduler.UnobservedTaskException += (s, e) =>
         {
             MainViewModel?.HandleException(e.Exception, "Unobserved Background Task Exception");
             // Marks the exception as observed after it has been reported, so it is not raised

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using Avalonia.Media;
 
 namespace SelreRio.Core.Services
@@ -230,19 +231,19 @@ namespace SelreRio.Core.Services
             string cleanHex = hex.TrimStart('#');
             if (cleanHex.Length == 6)
             {
-                if (byte.TryParse(cleanHex.Substring(0, 2), System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.InvariantCulture, out byte r) &&
-                    byte.TryParse(cleanHex.Substring(2, 2), System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.InvariantCulture, out byte g) &&
-                    byte.TryParse(cleanHex.Substring(4, 2), System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.InvariantCulture, out byte b))
+                if (byte.TryParse(cleanHex.Substring(0, 2), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out byte r) &&
+                    byte.TryParse(cleanHex.Substring(2, 2), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out byte g) &&
+                    byte.TryParse(cleanHex.Substring(4, 2), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out byte b))
                 {
                     return Color.FromRgb(r, g, b);
                 }
             }
             else if (cleanHex.Length == 8)
             {
-                if (byte.TryParse(cleanHex.Substring(0, 2), System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.InvariantCulture, out byte a) &&
-                    byte.TryParse(cleanHex.Substring(2, 2), System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.InvariantCulture, out byte r) &&
-                    byte.TryParse(cleanHex.Substring(4, 2), System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.InvariantCulture, out byte g) &&
-                    byte.TryParse(cleanHex.Substring(6, 2), System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.InvariantCulture, out byte b))
+                if (byte.TryParse(cleanHex.Substring(0, 2), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out byte a) &&
+                    byte.TryParse(cleanHex.Substring(2, 2), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out byte r) &&
+                    byte.TryParse(cleanHex.Substring(4, 2), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out byte g) &&
+                    byte.TryParse(cleanHex.Substring(6, 2), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out byte b))
                 {
                     return Color.FromArgb(a, r, g, b);
                 }
@@ -278,7 +279,7 @@ namespace SelreRio.Core.Services
         private static float ParseFloat(string? input, float defaultValue)
         {
             if (string.IsNullOrWhiteSpace(input)) return defaultValue;
-            if (float.TryParse(input, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out float val))
+            if (float.TryParse(input, NumberStyles.Any, CultureInfo.InvariantCulture, out float val))
             {
                 return val;
             }
@@ -287,7 +288,7 @@ namespace SelreRio.Core.Services
 
         private static string FormatFloat(float val)
         {
-            return val.ToString("F4", System.Globalization.CultureInfo.InvariantCulture);
+            return val.ToString("F4", CultureInfo.InvariantCulture);
         }
 
         /// <summary>
@@ -306,10 +307,10 @@ namespace SelreRio.Core.Services
             double diameter = 40.0 + (clampedRadius - 100.0) / 2900.0 * 220.0;
             
             // Linear opacity from about 0.2 (i=0.1) to 1.0 (i=5.0)
-            double opacity = Math.Clamp(0.2 + (double)clampedIntensity / 5.0 * 0.8, 0.1, 1.0);
+            double opacity = Math.Clamp(0.2 + clampedIntensity / 5.0 * 0.8, 0.1, 1.0);
             
             // Linear glow from 0.3 to 0.8
-            double glowOpacity = Math.Clamp(0.3 + (double)clampedIntensity * 0.1, 0.2, 0.9);
+            double glowOpacity = Math.Clamp(0.3 + clampedIntensity * 0.1, 0.2, 0.9);
             
             return (diameter, opacity, glowOpacity);
         }

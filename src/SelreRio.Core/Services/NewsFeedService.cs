@@ -17,22 +17,22 @@ public class NewsFeedService
 
     public string SecondaryFeedUrl { get; set; } = "https://cdn.feeds.example/feed/";
 
-    private readonly System.Net.Http.HttpClient _httpClient;
+    private readonly HttpClient _httpClient;
 
     public bool IsOffline { get; private set; }
     public string StatusMessage { get; private set; } = "Ready";
 
-    public NewsFeedService(System.Net.Http.HttpClient? httpClient = null)
+    public NewsFeedService(HttpClient? httpClient = null)
     {
-        _httpClient = httpClient ?? new System.Net.Http.HttpClient();
+        _httpClient = httpClient ?? new HttpClient();
     }
 
     public static string GetCacheFilePath()
     {
-        string home = System.Environment.GetFolderPath(System.Environment.SpecialFolder.UserProfile);
+        string home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
         if (string.IsNullOrEmpty(home))
         {
-            home = System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData);
+            home = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
         }
         string configDir = Path.Combine(home, ".config", "selrerio", "cache");
         return Path.Combine(configDir, "feed_cache.json");
@@ -61,7 +61,7 @@ public class NewsFeedService
                 }
             }
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             DiagnosticLogger.Log("Error reading offline feed cache: " + ex.Message, "WARN");
         }
@@ -80,15 +80,15 @@ public class NewsFeedService
                 Directory.CreateDirectory(dir);
             }
 
-            cache.CachedAt = System.DateTime.UtcNow;
+            cache.CachedAt = DateTime.UtcNow;
             string json = JsonSerializer.Serialize(cache, new JsonSerializerOptions { WriteIndented = true });
 
             // Atomic write: write to temp file first, then move/replace
-            string tempPath = path + ".tmp." + System.Guid.NewGuid().ToString("N");
+            string tempPath = path + ".tmp." + Guid.NewGuid().ToString("N");
             File.WriteAllText(tempPath, json);
             File.Move(tempPath, path, overwrite: true);
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             DiagnosticLogger.Log("Error writing offline feed cache: " + ex.Message, "WARN");
         }
@@ -105,7 +105,7 @@ public class NewsFeedService
         // 1. Try Primary URL
         try
         {
-            string res = await SelreRio.Core.Services.HttpRetryHelper.ExecuteWithRetryAsync(async () =>
+            string res = await HttpRetryHelper.ExecuteWithRetryAsync(async () =>
             {
                 return await _httpClient.GetStringAsync(primaryUrl);
             }, 2, 200);
@@ -113,7 +113,7 @@ public class NewsFeedService
             StatusMessage = "Connected (Live 76Feed)";
             return res;
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             DiagnosticLogger.Log($"Primary feed endpoint failed for '{fileName}': {ex.Message}. Trying secondary mirror.", "WARN");
         }
@@ -122,7 +122,7 @@ public class NewsFeedService
         try
         {
             EnforceHttps(secondaryUrl);
-            string res = await SelreRio.Core.Services.HttpRetryHelper.ExecuteWithRetryAsync(async () =>
+            string res = await HttpRetryHelper.ExecuteWithRetryAsync(async () =>
             {
                 return await _httpClient.GetStringAsync(secondaryUrl);
             }, 2, 200);
@@ -130,7 +130,7 @@ public class NewsFeedService
             StatusMessage = "Connected (Secondary Mirror)";
             return res;
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             DiagnosticLogger.Log($"Secondary mirror failed for '{fileName}': {ex.Message}.", "WARN");
         }
@@ -158,8 +158,8 @@ public class NewsFeedService
                 }
             }
         }
-        catch (SelreRio.Core.Exceptions.NewsFeedException) { throw; }
-        catch (System.Exception ex)
+        catch (NewsFeedException) { throw; }
+        catch (Exception ex)
         {
             DiagnosticLogger.Log("Error fetching NukeCodes: " + ex.Message, "WARN");
         }
@@ -189,8 +189,8 @@ public class NewsFeedService
                 }
             }
         }
-        catch (SelreRio.Core.Exceptions.NewsFeedException) { throw; }
-        catch (System.Exception ex)
+        catch (NewsFeedException) { throw; }
+        catch (Exception ex)
         {
             DiagnosticLogger.Log("Error fetching DailyOps: " + ex.Message, "WARN");
         }
@@ -220,8 +220,8 @@ public class NewsFeedService
                 }
             }
         }
-        catch (SelreRio.Core.Exceptions.NewsFeedException) { throw; }
-        catch (System.Exception ex)
+        catch (NewsFeedException) { throw; }
+        catch (Exception ex)
         {
             DiagnosticLogger.Log("Error fetching Minerva: " + ex.Message, "WARN");
         }
@@ -251,8 +251,8 @@ public class NewsFeedService
                 }
             }
         }
-        catch (SelreRio.Core.Exceptions.NewsFeedException) { throw; }
-        catch (System.Exception ex)
+        catch (NewsFeedException) { throw; }
+        catch (Exception ex)
         {
             DiagnosticLogger.Log("Error fetching SeasonProgress: " + ex.Message, "WARN");
         }
@@ -276,7 +276,7 @@ public class NewsFeedService
             StartDate = "2026-06-01",
             EndDate = "2026-09-01",
             DaysRemaining = 42,
-            FetchedAt = System.DateTime.UtcNow,
+            FetchedAt = DateTime.UtcNow,
             Source = "76Feed Cache Fallback"
         };
     }
@@ -298,8 +298,8 @@ public class NewsFeedService
                 }
             }
         }
-        catch (SelreRio.Core.Exceptions.NewsFeedException) { throw; }
-        catch (System.Exception ex)
+        catch (NewsFeedException) { throw; }
+        catch (Exception ex)
         {
             DiagnosticLogger.Log("Error fetching ActiveEvents: " + ex.Message, "WARN");
         }
@@ -315,7 +315,7 @@ public class NewsFeedService
         StatusMessage = "Offline Mode - Serving Default Data";
         return new ActiveEventsFeed
         {
-            Events = new System.Collections.Generic.List<ActiveEventDetail>
+            Events = new List<ActiveEventDetail>
             {
                 new ActiveEventDetail
                 {
@@ -336,7 +336,7 @@ public class NewsFeedService
                     IsActive = false
                 }
             },
-            FetchedAt = System.DateTime.UtcNow,
+            FetchedAt = DateTime.UtcNow,
             Source = "76Feed Cache Fallback"
         };
     }

@@ -26,13 +26,13 @@ namespace SelreRio.Core.Services
 
     public class NostrRelayBridgeService
     {
-        private readonly SelreRio.Core.Crypto.NostrIdentity _identity;
+        private readonly NostrIdentity _identity;
         private ClientWebSocket _webSocket;
         private ConcurrentDictionary<string, List<NostrMessage>> _channelMessages = new();
         private readonly string _relayUrl;
         private const string ChannelTagPrefix = "f76-";
 
-        public NostrRelayBridgeService(SelreRio.Core.Crypto.NostrIdentity identity, string relayUrl)
+        public NostrRelayBridgeService(NostrIdentity identity, string relayUrl)
         {
             _identity = identity;
             _relayUrl = relayUrl;

@@ -53,7 +53,7 @@ public partial class MainWindow : Window
         {
             // With no service provider or no registered ConfigManager, config is null and nothing
             // is restored.
-            var configManager = App.Services?.GetService(typeof(SelreRio.Core.Services.ConfigManager)) as SelreRio.Core.Services.ConfigManager;
+            var configManager = App.Services?.GetService(typeof(ConfigManager)) as ConfigManager;
             var config = configManager?.CurrentConfig;
 
             if (config != null)
@@ -101,7 +101,7 @@ public partial class MainWindow : Window
     {
         try
         {
-            var configManager = App.Services?.GetService(typeof(SelreRio.Core.Services.ConfigManager)) as SelreRio.Core.Services.ConfigManager;
+            var configManager = App.Services?.GetService(typeof(ConfigManager)) as ConfigManager;
             var config = configManager?.CurrentConfig;
 
             if (config != null && config.MinimizeToTrayOnClose && !_isClosingForReal)
@@ -128,7 +128,7 @@ public partial class MainWindow : Window
     {
         try
         {
-            var configManager = App.Services?.GetService(typeof(SelreRio.Core.Services.ConfigManager)) as SelreRio.Core.Services.ConfigManager;
+            var configManager = App.Services?.GetService(typeof(ConfigManager)) as ConfigManager;
             var config = configManager?.CurrentConfig;
 
             if (config != null)
@@ -179,7 +179,7 @@ public partial class MainWindow : Window
 
         var result = await storageProvider.OpenFolderPickerAsync(settings);
         // A cancelled picker yields an empty result, so null is returned.
-        var folder = System.Linq.Enumerable.FirstOrDefault(result);
+        var folder = result.FirstOrDefault();
         
         return folder?.Path.LocalPath;
     }
@@ -205,7 +205,7 @@ public partial class MainWindow : Window
         };
 
         var result = await storageProvider.OpenFilePickerAsync(settings);
-        var file = System.Linq.Enumerable.FirstOrDefault(result);
+        var file = result.FirstOrDefault();
         
         return file?.Path.LocalPath;
     }
