@@ -1,3 +1,4 @@
+using SelreRio.Core.Services;
 using SelreRio.Core.Settings;
 
 namespace SelreRio.Core.Models;
@@ -12,7 +13,7 @@ public class AppConfig
     public string CustomGamePath { get; set; } = string.Empty;
     public string CustomGameExePath { get; set; } = string.Empty;
     public string CustomDocumentsPath { get; set; } = string.Empty;
-    public string ActiveFallout76IniArchive2Key { get; set; } = "sResourceArchive2List";
+    public string ActiveFallout76IniArchive2Key { get; set; } = IniManager.Archive2ListKey;
 
     public bool EnableAutostart { get; set; }
     public bool UseElevatedTaskSchedulerAutostart { get; set; }

@@ -13,7 +13,7 @@ public class ModProfile
 {
     public string Name { get; set; } = "Default Profile";
     public string Description { get; set; } = "";
-    public string TargetArchiveKey { get; set; } = "sResourceArchive2List";
+    public string TargetArchiveKey { get; set; } = IniManager.Archive2ListKey;
     public List<string> EnabledMods { get; set; } = new List<string>();
     public DateTime CreatedAt { get; set; } = DateTime.UtcNow;
 }

@@ -476,15 +476,13 @@ public partial class MainWindowViewModel : ViewModelBase
     {
         if (_modProfileManager.LoadProfile(LoadOrderProfileName) is { } profile)
         {
-            var (files, key) = (profile.EnabledMods, profile.TargetArchiveKey);
-            ActiveArchiveKey = key;
-            string pluginsPath = PluginsFilePath;
+            ActiveArchiveKey = profile.TargetArchiveKey;
             // The whole plugins file and the INI's archive list are replaced by the profile's
             // list before the mod list is reloaded.
-            File.WriteAllLines(pluginsPath, files);
-            WriteArchiveList(files);
+            File.WriteAllLines(PluginsFilePath, profile.EnabledMods);
+            WriteArchiveList(profile.EnabledMods);
             ReloadModList();
-            StatusMessage = $"Successfully restored profile from fallout76_load_order_profile.json.";
+            StatusMessage = $"Successfully restored profile from {LoadOrderProfileName}.json.";
             DiagnosticLogger.Log(StatusMessage);
         }
         else
@@ -610,7 +608,7 @@ public partial class MainWindowViewModel : ViewModelBase
             string responseXml = await httpClient.GetRssFeedXmlAsync();
 
             var feedService = App.Services.GetRequiredService<IPatchNotesService>();
-            var items = await feedService.FetchPatchNotesAsync(window: null!);
+            var items = await feedService.FetchPatchNotesAsync(window: null);
 
             F76NewsItems.Clear();
             foreach (var item in items)

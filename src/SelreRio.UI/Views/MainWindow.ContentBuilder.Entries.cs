@@ -12,7 +12,7 @@ public partial class MainWindow : Window
 {
 	private partial class ContentBuilder
 	{
-		public static object BuildFileAndModGrid(IServiceProvider e)
+		public static object BuildFileAndModGrid(IServiceProvider serviceProvider)
 		{
 			var grid = new Grid
 			{
@@ -35,7 +35,7 @@ public partial class MainWindow : Window
 			return grid;
 		}
 
-		public static object BuildFilePathText(IServiceProvider e)
+		public static object BuildFilePathText(IServiceProvider serviceProvider)
 		{
 			var text = new TextBlock { FontSize = 11 };
 			text.Bind(TextBlock.TextProperty, new Binding { Path = ".", StringFormat = "• {0}" });
@@ -43,7 +43,7 @@ public partial class MainWindow : Window
 			return text;
 		}
 
-		public static object BuildModEntryBorder(IServiceProvider e)
+		public static object BuildModEntryBorder(IServiceProvider serviceProvider)
 		{
 			var border = new Border
 			{
@@ -101,7 +101,7 @@ public partial class MainWindow : Window
 			return border;
 		}
 
-		public static object BuildUniformGrid(IServiceProvider e)
+		public static object BuildUniformGrid(IServiceProvider serviceProvider)
 		{
 			var panel = new UniformGrid();
 			panel.SetValue(UniformGrid.ColumnsProperty, 2, BindingPriority.Template);
