@@ -19,7 +19,7 @@ namespace SelreRio.UI.ViewModels;
 public partial class MainWindowViewModel : ViewModelBase
 {
 
-    #region HUD & Spotlight Settings Properties
+    #region HUD & spotlight settings, change handlers and commands
 
     /// <summary>
     /// Colour channels are stored as fractions from 0 to 1 of a byte value. For example, 0x96 /
