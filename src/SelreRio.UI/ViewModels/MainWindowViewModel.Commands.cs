@@ -931,22 +931,22 @@ public partial class MainWindowViewModel : ViewModelBase
     };
 
     /// <summary>
-    /// Applies the selected location: the manual folder (else the executable's) becomes the game
-    /// path and the INI services follow the Documents folder.
+    /// Applies the selected location: the INI services follow the Documents folder, then the manual
+    /// folder (else the executable's) becomes the game path, whose change rescans with that INI.
     /// </summary>
     private void RefreshGameLocation()
     {
         var paths = GetSelectedGamePaths();
+        if (!string.IsNullOrEmpty(paths.DocumentsPath))
+        {
+            _iniManager.SetGameDocumentsPath(paths.DocumentsPath);
+        }
         var gameDir = !string.IsNullOrEmpty(ManualGamePath)
             ? ManualGamePath
             : Path.GetDirectoryName(paths.GameExecutable);
         if (!string.IsNullOrEmpty(gameDir) && Directory.Exists(gameDir) && gameDir != GamePath)
         {
             GamePath = gameDir;
-        }
-        if (!string.IsNullOrEmpty(paths.DocumentsPath))
-        {
-            _iniManager.SetGameDocumentsPath(paths.DocumentsPath);
         }
         StatusMessage = $"Game: {(string.IsNullOrEmpty(GamePath) ? "not found" : GamePath)}; INI folder: {paths.DocumentsPath}";
     }
